@@ -1,0 +1,191 @@
+using System;
+using System.Collections.Generic;
+
+namespace VpxClient
+{
+   /// <summary>
+   /// Parses switches that start with '-' or '/' (prefix dropped, lowercased) followed by their
+   /// values. A repeated switch replaces its earlier values. For example, "/Server a b -u x" gives
+   /// server = [a, b] and u = [x].
+   /// </summary>
+   public class CommandLine
+   {
+      Dictionary<string, string[]> _items = new Dictionary<string,string[]>();
+
+      public CommandLine(string[] arguments)
+      {
+         if (arguments == null)
+         {
+            return;
+         }
+
+         string fwdSlashName = null;
+
+         List<string> values = new List<string>();
+         foreach (string s in arguments)
+         {
+            if (s == null)
+            {
+               continue;
+            }
+            if (s.StartsWith("-") || s.StartsWith("/"))
+            {
+               // AddItem ignores a null name without clearing the list, so values before the first
+               // switch are attached to it, e.g. "a /x b" gives x = [a, b]. With no switch at all,
+               // every value is dropped.
+               AddItem(fwdSlashName, values);
+               fwdSlashName = s.Substring(1);
+
+               if (s.StartsWith("-"))
+               {
+                  fwdSlashName = s.Substring(1);
+               }
+
+               fwdSlashName = fwdSlashName.ToLower();
+            }
+            else
+            {
+               values.Add(s);
+            }
+         }
+         AddItem(fwdSlashName, values);
+      }
+
+      private void AddItem(string name, List<string> values)
+      {
+         if (name == null)
+         {
+            return;
+         }
+
+         // ToArray copies, so clearing the shared list afterwards leaves the stored array intact.
+         _items[name] = values.ToArray();
+         values.Clear();
+      }
+
+      #region GetValues, IsSpecified, GetValue, GetFirstValue overloads
+
+      public string[] GetValues(string name)
+      {
+         return GetValuesInternal(name);
+      }
+
+      public bool IsSpecified(string name)
+      {
+         return ContainsInternal(name);
+      }
+
+      public string GetValue(string name)
+      {
+         return GetValueInternal(name);
+      }
+
+      public string GetFirstValue(string name)
+      {
+         return GetFirstValueInternal(name);
+      }
+
+      public string[] GetValues(params string[] names)
+      {
+         foreach(string name in names)
+         {
+            string[] result = GetValuesInternal(name);
+            if(result != null)
+            {
+               return result;
+            }
+         }
+
+         return null;
+      }
+
+      public bool IsSpecified(params string[] names)
+      {
+         foreach(string name in names)
+         {
+            bool contains = ContainsInternal(name);
+            if(contains)
+            {
+               return true;
+            }
+         }
+
+
+         return false;
+      }
+      public string GetValue(params string[] names)
+      {
+         foreach(string name in names)
+         {
+            string result = GetValueInternal(name);
+            if(result != null)
+            {
+               return result;
+            }
+         }
+
+         return null;
+      }
+      public string GetFirstValue(params string[] names)
+      {
+         foreach(string name in names)
+         {
+            string result = GetFirstValue(name);
+            if(result != null)
+            {
+               return result;
+            }
+         }
+
+         return null;
+      }
+
+      /// <summary>
+      /// Unknown names yield {""} rather than null, so GetValue and GetFirstValue return "" for
+      /// them, and the params overloads return the first name's result. Use IsSpecified to test
+      /// presence. The name must not be null.
+      /// </summary>
+      private string[] GetValuesInternal(string name)
+      {
+         // Lowercasing the lookup matches the lowercased stored names, so lookups are
+         // case-insensitive.
+         name = name.ToLower();
+         string[] value = new string[]{ "" };
+         if (_items.ContainsKey(name))
+            value = name == null ? null : _items[ name ];
+         return value;
+      }
+
+      private bool ContainsInternal(string name)
+      {
+         name = name.ToLower ();
+         return name == null ? false : _items.ContainsKey ( name );
+      }
+
+      private string GetValueInternal(string name)
+      {
+         string[] values = GetValuesInternal( name );
+         // Values are joined with single spaces, e.g. [a, b] gives "a b". A switch with no values
+         // gives "".
+         return values == null ? null : string.Join( " ", values );
+      }
+
+      public string GetFirstValueInternal(string name)
+      {
+         string[] values = GetValuesInternal( name );
+         if (values == null)
+         {
+            return null;
+         }
+         else if (values.Length > 0)
+         {
+            return values[ 0 ];
+         }
+         else
+         {
+            return string.Empty;
+         }
+      }
+      #endregion
+   }
+}
