@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Resources;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Security.Principal;
 using System.Text;
 using System.Windows.Forms;
 
@@ -15,7 +20,7 @@ using VirtualInfrastructure.Utils;
 using VpxClientCommon;
 using VpxClientCommon.Util;
 using VpxClient.Common;
-using VpxClient.Util;
+using static VpxClient.Util;
 using VpxClient.Localization;
 using VpxClient.Login;
 using VpxClient;

@@ -15,8 +15,8 @@ using VpxClient.Login;
 using VpxClient.Properties;
 using VirtualInfrastructure.Exceptions;
 using VirtualInfrastructure.Localization;
-using VirtualInfrastructure.Login;
 using VirtualInfrastructure.Server;
+using VirtualInfrastructure.Utils;
 
 namespace VpxClient
 {

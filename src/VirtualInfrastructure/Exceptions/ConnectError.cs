@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Runtime.Serialization;
 
 using VirtualInfrastructure.Localization;
+using VirtualInfrastructure.Utils;
 
 namespace VirtualInfrastructure.Exceptions {
 	[Serializable]

@@ -1,4 +1,10 @@
 using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using VpxClient.Properties;
 namespace VpxClient.Certificate

@@ -1,10 +1,12 @@
 namespace VpxClient.Certificate
 {
 	using System;
+	using System.Collections.Generic;
 	using System.Net;
 	using System.Threading;
    using System.Net.Security;
    using System.Security.Cryptography.X509Certificates;
+   using System.Windows.Forms;
    using Microsoft.Win32;
 	using VirtualInfrastructure.Utils;
    using VpxClient.Utils.Authenticode;
@@ -310,7 +312,7 @@ namespace VpxClient.Certificate
 
          Boolean bRet = false;
 
-         reg32OnRegistry64Machines = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, String.Empty);
+         reg32OnRegistry64Machines = Registry.LocalMachine;
 
          regUninstall = reg32OnRegistry64Machines.OpenSubKey(strVIKey);
 

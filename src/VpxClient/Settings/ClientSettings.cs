@@ -3,6 +3,8 @@
  * writes through to the registry, Refresh reloads the value, and SyncTimeoutWithDefault gives 30
  * when no value is stored.
  */
+using System.Collections.Generic;
+
 namespace VpxClient.Settings
 {
 	public class ClientSettings

@@ -5,7 +5,9 @@
  * together with the form.
  */
 using System.Collections.Generic;
+using System.Windows.Forms;
 using VpxClient.Login;
+using VpxClient.Utils;
 using VirtualInfrastructure.Utils;
 
 namespace VpxClient.Upgrade
