@@ -12,6 +12,27 @@ namespace VpxClient
    {
       Dictionary<string, string[]> _items = new Dictionary<string,string[]>();
 
+      /// <summary>
+      /// Parses this process's own arguments, without the program path that comes first.
+      /// </summary>
+      public CommandLine()
+         : this(GetProcessArguments())
+      {
+      }
+
+      private static string[] GetProcessArguments()
+      {
+         string[] allArgs = Environment.GetCommandLineArgs();
+         if (allArgs.Length <= 1)
+         {
+            return new string[0];
+         }
+
+         string[] result = new string[allArgs.Length - 1];
+         Array.Copy(allArgs, 1, result, 0, result.Length);
+         return result;
+      }
+
       public CommandLine(string[] arguments)
       {
          if (arguments == null)
@@ -135,6 +156,29 @@ namespace VpxClient
             {
                return result;
             }
+         }
+
+         return null;
+      }
+
+      /// <summary>
+      /// The first of the names that was given decides: a bare switch, or one whose first value is
+      /// not "false" or "0", is true (so "-i" and "-i true" are true, and "-i false" and "-i 0" are
+      /// false). Null when none of the switches was given.
+      /// </summary>
+      public bool? GetBool(params string[] names)
+      {
+         foreach(string name in names)
+         {
+            if(!ContainsInternal(name))
+            {
+               continue;
+            }
+
+            // A value that is not a boolean word, e.g. a stray argument after the switch, does
+            // not turn the switch off.
+            string value = GetFirstValueInternal(name);
+            return !(string.Equals(value, "false", StringComparison.OrdinalIgnoreCase) || value == "0");
          }
 
          return null;

@@ -29,7 +29,17 @@ public enum TraceType
       ChannelMessages         = 0x020,
       Profiling               = 0x040,
       DetailedInfo            = 0x080,  // state, pump, command, response info
-      
+
+      // The eight bits under the 0xFF mask are all taken above, so the types below each pair a
+      // private bit above the mask, which names the type in the log caption, with the mask bit
+      // that decides whether it is logged: ERROR and Crash log whenever Error does (on by
+      // default), Full only with ServerMessages, Config and Info only with DetailedInfo.
+      ERROR                   = 0x200 | Error,           // shown in an error box
+      Crash                   = 0x400 | Error,           // fatal unhandled exception
+      Full                    = 0x800 | ServerMessages,  // whole HTTP response bodies
+      Config                  = 0x1000 | DetailedInfo,   // configuration and certificate details
+      Info                    = 0x2000 | DetailedInfo,   // progress of longer checks
+
 
       // flag that the for StackTrace should NOT be shown in the log output
       NoStackTrace            = 0x100   //** also must be updated in Logger.PerformTrace
@@ -372,6 +382,19 @@ public enum TraceType
             }
          }
          catch(Exception)
+         {
+         }
+      }
+
+      /// <summary>
+      /// Called when the AppDomain is about to go down. LogLine opens, writes and closes the file
+      /// for every line, so nothing is buffered; ShutDown waits, under the file lock, for a write
+      /// in progress on another thread to finish. Logging stays usable afterwards, so the caller
+      /// can still trace the cause of the shutdown.
+      /// </summary>
+      public static void ShutDown()
+      {
+         lock (_logLock)
          {
          }
       }

@@ -31,6 +31,29 @@ namespace VpxClient.Utils
          ShowErrorImpl(text, caption);
       }
 
+      /// <summary>
+      /// Asks a Yes/No question under a warning icon; No is the default button. With popups
+      /// disabled nothing is shown and the answer is Yes: the only caller asks to confirm an
+      /// action the user has just chosen in a window of its own (accepting a changed certificate
+      /// after clicking Ignore), and No would leave that choice without effect or feedback.
+      /// </summary>
+      public static DialogResult ShowYesNoWarning(string text, string caption)
+      {
+         VirtualInfrastructure.Utils.Log.Trace(caption + ":" + text, VirtualInfrastructure.Utils.Log.TraceType.Warning);
+
+         if (!PopupMessagesEnabled)
+         {
+            return DialogResult.Yes;
+         }
+
+         return MessageBox.Show(
+         text,
+         caption,
+         MessageBoxButtons.YesNo,
+         MessageBoxIcon.Warning,
+         MessageBoxDefaultButton.Button2);
+      }
+
       public static void ShowException(Exception e)
       {
          if (e == null)

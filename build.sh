@@ -1,0 +1,16 @@
+#!/bin/bash
+# Builds the launcher into out/Launcher and the stand-ins beside it (the Windows API library in
+# out/Launcher, the client in out/5.0), writes the install folder into the registry as the
+# installer would, and with "test" builds and runs the tests.
+set -e
+cd "$(dirname "$0")"
+export MONO_IOMAP=all TEMP=${TEMP:-/tmp}
+dotnet build src/VpxClient.csproj -nologo -v q -clp:NoSummary
+gcc -shared -fPIC -o out/Launcher/libwinapi.so stubs/winapi.c
+dotnet build stubs/VIClient/VIClient.csproj -nologo -v q -clp:NoSummary -p:ClientVersion=5.0
+# Installer stand-in: the value that Validator.UseTls12 reads.
+csharp -e 'Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvteTo, Inc.\EvteTo Virtual Infrastructure Client").SetValue("VIClientRootPath", System.IO.Path.GetFullPath("out") + "/");'
+if [ "$1" = test ]; then
+   dotnet build tests/VpxClient.Tests/VpxClient.Tests.csproj -nologo -v q -clp:NoSummary
+   xvfb-run -a mono out/Tests/xunit.console.exe out/Tests/VpxClient.Tests.dll
+fi
