@@ -4,7 +4,10 @@
 # installer would, and with "test" builds and runs the tests.
 set -e
 cd "$(dirname "$0")"
-export MONO_IOMAP=all TEMP=${TEMP:-/tmp}
+export TEMP=${TEMP:-/tmp}
+# The launcher turns localhost and 127.0.0.1 into the machine's name, which Mono resolves to the
+# network address, where the stand-in server does not listen: 127.0.0.1 gets one more name.
+grep -q ' viserver$' /etc/hosts || echo '127.0.0.1 viserver' >> /etc/hosts
 dotnet build src/VpxClient.csproj -nologo -v q -clp:NoSummary
 gcc -shared -fPIC -o out/Launcher/libwinapi.so stubs/winapi.c
 dotnet build stubs/VIClient/VIClient.csproj -nologo -v q -clp:NoSummary -p:ClientVersion=5.0
