@@ -15,5 +15,6 @@ dotnet build stubs/VIClient/VIClient.csproj -nologo -v q -clp:NoSummary -p:Clien
 csharp -e 'Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvteTo, Inc.\EvteTo Virtual Infrastructure Client").SetValue("VIClientRootPath", System.IO.Path.GetFullPath("out") + "/");'
 if [ "$1" = test ]; then
    dotnet build tests/VpxClient.Tests/VpxClient.Tests.csproj -nologo -v q -clp:NoSummary
-   xvfb-run -a mono out/Tests/xunit.console.exe out/Tests/VpxClient.Tests.dll
+   # A fresh HOME keeps the tests' registry (Mono keeps HKCU under $HOME) apart from the user's.
+   HOME=$(mktemp -d) xvfb-run -a mono out/Tests/xunit.console.exe out/Tests/VpxClient.Tests.dll
 fi

@@ -330,6 +330,9 @@ namespace VpxClient {
             Password = value.Password;
             UserName = value.UserName;
             mSessionTicket = value.SessionTicket;
+            if (!string.IsNullOrEmpty(value.Locale)) {
+               _localeValue = value.Locale;
+            }
 
             if (value.ActiveUrl != null) {
                Uri activeUrl = value.ActiveUrl;
