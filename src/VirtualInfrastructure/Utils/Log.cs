@@ -45,7 +45,7 @@ public enum TraceType
       NoStackTrace            = 0x100   //** also must be updated in Logger.PerformTrace
    }
 
-      private const string LOG_FOLDER = @"EvteTo\vpx";
+      private const string LOG_FOLDER = "EvteTo/vpx";
       
       /// <summary>
       /// Evaluated when the type is first used; creates the folder under local application data if
