@@ -110,6 +110,10 @@ namespace VpxClient
       {
          foreach(string name in names)
          {
+            if(!ContainsInternal(name))
+            {
+               continue;
+            }
             string[] result = GetValuesInternal(name);
             if(result != null)
             {
@@ -138,6 +142,10 @@ namespace VpxClient
       {
          foreach(string name in names)
          {
+            if(!ContainsInternal(name))
+            {
+               continue;
+            }
             string result = GetValueInternal(name);
             if(result != null)
             {
@@ -151,6 +159,10 @@ namespace VpxClient
       {
          foreach(string name in names)
          {
+            if(!ContainsInternal(name))
+            {
+               continue;
+            }
             string result = GetFirstValue(name);
             if(result != null)
             {
@@ -186,7 +198,7 @@ namespace VpxClient
 
       /// <summary>
       /// Unknown names yield {""} rather than null, so GetValue and GetFirstValue return "" for
-      /// them, and the params overloads return the first name's result. Use IsSpecified to test
+      /// them; the params overloads skip names that were not given. Use IsSpecified to test
       /// presence. The name must not be null.
       /// </summary>
       private string[] GetValuesInternal(string name)

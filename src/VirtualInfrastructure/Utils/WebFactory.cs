@@ -310,7 +310,7 @@ namespace VirtualInfrastructure.Utils
             // The localized text replaces the message, and the original exception is kept as
             // InnerException; this method never returns normally.
             string localizedMessage = ExceptionLocalizer.ToRequestFailedString(exception);
-            throw new WebException(localizedMessage, exception);
+            throw new WebException(localizedMessage, exception, exception.Status, exception.Response);
         }
     }
 }

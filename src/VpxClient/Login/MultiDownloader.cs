@@ -28,15 +28,22 @@ namespace VpxClient.Login
             List<ClientsXml> result = new List<ClientsXml>();
             foreach (string url in urls)
             {
-                ClientsXmlLoader loader = new ClientsXmlLoader(url, _sslHandler);
-                ClientsXml clientXml = loader.Download();
-                if (clientXml != null)
+                try
                 {
-                    result.Add(clientXml);
+                    ClientsXmlLoader loader = new ClientsXmlLoader(url, _sslHandler);
+                    ClientsXml clientXml = loader.Download();
+                    if (clientXml != null)
+                    {
+                        result.Add(clientXml);
+                    }
+                    else
+                    {
+                        Log.Trace("Could not load clients.xml of " + url, loader.Exception);
+                    }
                 }
-                else
+                catch (UriFormatException e)
                 {
-                    Log.Trace("Could not load clients.xml of " + url, loader.Exception);
+                    Log.Trace("Not a server URL: " + url, e);
                 }
             }
             return result;
