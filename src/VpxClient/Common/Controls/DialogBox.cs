@@ -39,46 +39,42 @@ namespace VpxClient.Common.Controls
             form.FormBorderStyle = FormBorderStyle.FixedDialog;
             form.StartPosition = FormStartPosition.CenterScreen;
             form.MinimizeBox = form.MaximizeBox = form.ShowInTaskbar = false;
-            form.AutoSize = true;
-            form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-
-            FlowLayoutPanel panel = new FlowLayoutPanel();
-            panel.FlowDirection = FlowDirection.TopDown;
-            panel.AutoSize = true;
-            panel.Padding = new Padding(10);
-            form.Controls.Add(panel);
+            PictureBox picture = new PictureBox();
+            picture.Image = IconOf(icon);
+            picture.Bounds = new Rectangle(12, 12, 32, 32);
+            form.Controls.Add(picture);
 
             Label text = new Label();
-            text.AutoSize = true;
-            text.MaximumSize = new Size(400, 0);
             text.Text = detail == null ? message : message + Environment.NewLine + Environment.NewLine + detail;
-            text.Image = IconOf(icon);
-            text.ImageAlign = ContentAlignment.TopLeft;
-            text.Padding = new Padding(40, 0, 0, 10);
-            text.MinimumSize = new Size(0, 42);
-            panel.Controls.Add(text);
+            text.Location = new Point(56, 12);
+            text.Size = text.GetPreferredSize(new Size(400, 0));
+            form.Controls.Add(text);
+            int y = Math.Max(text.Bottom, picture.Bottom) + 12;
 
             CheckBox remember = new CheckBox();
             if (showRemember) {
-               remember.AutoSize = true;
                remember.Text = Resource.GetString(rememberKey);
-               panel.Controls.Add(remember);
+               remember.Location = new Point(56, y);
+               remember.AutoSize = true;
+               form.Controls.Add(remember);
+               y = remember.Bottom + 8;
             }
 
-            FlowLayoutPanel buttonPanel = new FlowLayoutPanel();
-            buttonPanel.AutoSize = true;
-            panel.Controls.Add(buttonPanel);
             DialogResult[] results = ResultsOf(buttons);
+            int width = Math.Max(text.Right, remember.Right) + 12;
+            width = Math.Max(width, 56 + results.Length * 88);
             for (int i = 0; i < results.Length; i++) {
                Button button = new Button();
                button.Text = Resource.GetString("Common.Controls.DialogBox." + (results[i] == DialogResult.OK ? "Ok" : results[i].ToString()));
                button.DialogResult = results[i];
-               buttonPanel.Controls.Add(button);
+               button.Bounds = new Rectangle(width - (results.Length - i) * 88, y, 80, 25);
+               form.Controls.Add(button);
                if (i == DefaultIndex(defaultButton)) {
                   form.AcceptButton = button;
                   form.ActiveControl = button;
                }
             }
+            form.ClientSize = new Size(width, y + 25 + 12);
 
             DialogResult result = form.ShowDialog(Form.ActiveForm);
             if (showRemember && remember.Checked) {
