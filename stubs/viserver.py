@@ -7,6 +7,7 @@ It serves only what the launcher and the client stand-in ask for, on 127.0.0.1:
   GET /sdk                  200 for the right user/password (HTTP Basic) or an accepted
                             session ticket (header X-Session-Ticket), 401 otherwise
   GET /sdk/linked           the linked server URLs, one a line
+                            (--stall S holds the answer to the first GET /sdk S seconds)
 Anything else is 404. HTTPS (TLS 1.2, a self-signed certificate for CN=localhost made with
 openssl on first start and reused after) unless --http is given. Each request is logged to stderr.
 
@@ -27,6 +28,7 @@ import ssl
 import subprocess
 import sys
 import threading
+import time
 from urllib.parse import urlsplit
 from xml.sax.saxutils import escape
 
@@ -51,6 +53,8 @@ def parse_args(argv=None):
     p.add_argument("--ticket", action="append", default=[], help="accepted session ticket (repeatable)")
     p.add_argument("--linked", action="append", default=[], metavar="URL",
                    help="linked server URL listed by /sdk/linked (repeatable)")
+    p.add_argument("--stall", type=float, default=0, metavar="SECONDS",
+                   help="hold the answer to the first GET /sdk this long (a slow login, to cancel)")
     p.add_argument("--cert-dir", default=os.path.join(HERE, ".cert"),
                    help="where the self-signed certificate is kept (default stubs/.cert)")
     return p.parse_args(argv)
@@ -160,6 +164,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         elif srv.installer_path and path == srv.installer_path:
             self.send_body(200, srv.installer, "application/octet-stream")
         elif path == "/sdk":
+            if srv.stall_first():
+                log("%s - holding GET /sdk %g s" % (self.client_address[0], srv.opts.stall))
+                time.sleep(srv.opts.stall)
             if self.authorized():
                 self.send_body(200, b"logged in\n")
             else:
@@ -182,7 +189,15 @@ class Server(http.server.ThreadingHTTPServer):
         self.installer_path = urlsplit(opts.download_url.replace("*", "localhost")).path \
             if opts.download_url else None
         self.installer = installer_bytes(opts) if self.installer_path else b""
+        self._stalled = opts.stall <= 0
+        self._stall_lock = threading.Lock()
         super().__init__(("127.0.0.1", opts.port), Handler)
+
+    def stall_first(self):
+        """True once, for the first /sdk request, when --stall is given."""
+        with self._stall_lock:
+            first, self._stalled = not self._stalled, True
+            return first
 
     def finish_request(self, request, client_address):
         # The TLS handshake runs here, on the connection's own thread, so a client that waits on a

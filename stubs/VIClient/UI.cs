@@ -17,6 +17,7 @@ using System.Text;
 using System.Windows.Forms;
 
 using VirtualInfrastructure.Server;
+using VpxClient.Deployment;
 using VpxClient.Startup;
 
 namespace VpxClient
@@ -161,10 +162,16 @@ namespace VpxClient
 
          Raise("Successful");
 
+         // Clients before version 4 know no linked servers.
+         ServerSpecificClientVersion version = (ServerSpecificClientVersion)Attribute.GetCustomAttribute(
+            typeof(UI).Assembly, typeof(ServerSpecificClientVersion));
          string[] linked = new string[0];
          try
          {
-            linked = GetLinked(login);
+            if (new Version(version.Version + ".0") >= new Version(4, 0))
+            {
+               linked = GetLinked(login);
+            }
          }
          catch (Exception e)
          {
@@ -172,8 +179,11 @@ namespace VpxClient
          }
          if (linked.Length > 0)
          {
-            // The string[] itself is the argument list: the launcher reads it with "args as string[]".
-            _handler("DownloadLinkedVc", linked);
+            // The whole group, this server first, so that the launcher can save it again. The
+            // string[] itself is the argument list: the launcher reads it with "args as string[]".
+            List<string> group = new List<string>(linked);
+            group.Insert(0, new Uri(login.BaseUri, "/sdk").ToString());
+            _handler("DownloadLinkedVc", group.ToArray());
          }
 
          MainWindow window = new MainWindow(login.Description, login.Locale);
@@ -322,6 +332,7 @@ namespace VpxClient
       /// <summary>Runs on a remoting thread; the link is handed to the window's thread.</summary>
       private void OnNavigate(string link)
       {
+         Trace("link " + link);
          MainWindow window;
          lock (_lock)
          {

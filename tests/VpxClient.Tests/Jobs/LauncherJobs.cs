@@ -1,0 +1,212 @@
+// The launcher's jobs, one test each, run as a user runs them: out/Launcher/VpxClient.exe started
+// under mono against the server stand-in (stubs/viserver.py), hosting the client stand-in
+// (stubs/VIClient), whose "[client] ..." lines come out on the launcher's stderr.
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace VpxClient.Tests.Jobs
+{
+   [Collection("Jobs")]
+   public class LauncherJobs
+   {
+      private const string Successful = "[client] event Successful";
+      private const string ErrorStatus = "Failed to connect to this server.";
+      private const string SslIgnore = @"Software\EvteTo\Virtual Infrastructure Client\Preferences\UI\SSLIgnore";
+      private const string LinkedVC = @"Software\EvteTo\Virtual Infrastructure Client\Preferences\UI\LinkedVC";
+
+      [Fact]
+      public void LogsIn()
+      {
+         using (var s = new Session())
+         {
+            Server server = s.Server();
+            Proc app = s.Launch("-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
+            app.WaitFor(Successful);
+            Assert.Contains("/sdk 200", server.Requests());
+         }
+      }
+
+      [Fact]
+      public void WrongPasswordIsRefused()
+      {
+         using (var s = new Session())
+         {
+            Server server = s.Server();
+            Proc app = s.Launch("-s", server.Host, "-u", "root", "-p", "wrong", "-i", "-m");
+            app.WaitFor("[client] event InvalidLogin");
+            Assert.Contains("/sdk 401", server.Requests());
+            Screen.WaitFor(ErrorStatus);
+         }
+      }
+
+      [Fact]
+      public void CertificatePromptIgnoredAndRemembered()
+      {
+         using (var s = new Session())
+         {
+            Server server = s.Server();
+            string[] args = { "-s", server.Host, "-u", "root", "-p", "secret", "-m" };
+            Proc first = s.Launch(args);
+            Screen.WaitFor("Security Warning");
+            Screen.Keys("Security Warning", "alt+d", "alt+i"); // tick "Don't show this warning again", Ignore
+            first.WaitFor(Successful);
+            Wait.Until(() => s.Hkcu(SslIgnore).TryGetValue(server.Host, out string thumbprint) && thumbprint == server.Thumbprint,
+                       10, () => "the thumbprint remembered under " + SslIgnore);
+            first.Dispose();
+
+            Proc second = s.Launch(args); // a prompt would hold the login until it is answered
+            second.WaitFor(Successful);
+         }
+      }
+
+      [Fact]
+      public void ReloginAndNewloginShowTheLoginWindowAgain()
+      {
+         using (var s = new Session())
+         {
+            Server server = s.Server(), other = s.Server();
+            Proc app = s.Launch("-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
+            app.WaitFor(Successful);
+            Screen.WaitGone("&Login");
+
+            Screen.Click("Relogin");
+            Screen.WaitFor("&Login");
+            Screen.WaitGone("Relogin");
+            Screen.Keys("Client", "alt+p"); // the password was dropped after the login: type it again
+            Screen.Type("secret");
+            Screen.Click("&Login");
+            app.WaitFor(Successful, count: 2);
+            Screen.WaitGone("&Login");
+
+            Screen.Keys("Client", "Tab", "Tab"); // the client window: its server box
+            Screen.Type(other.Host);
+            Screen.Keys("Client", "Return"); // Newlogin
+            app.WaitFor("[client] event Newlogin", 10);
+            Screen.Click("&Login"); // the login window now holds the other server
+            Wait.Until(() => other.Requests().Contains("/client/clients.xml 200"), 10, () => "a login to " + other.Host);
+         }
+      }
+
+      [Fact]
+      public void VpxclientLinksLogInAndReachTheRunningClient()
+      {
+         using (var s = new Session())
+         {
+            Server server = s.Server("--ticket", "T1");
+            string classes = "/etc/mono/registry/ClassesRoot/vpxclient"; // Mono's HKCR\VpxClient, written at each start
+            if (Directory.Exists(classes))
+            {
+               Directory.Delete(classes, true);
+            }
+            string thumbprint = string.Join(":", Enumerable.Range(0, 20).Select(i => server.Thumbprint.Substring(2 * i, 2)));
+            Proc first = s.Launch("-m", "-e", "vpxclient://?server=" + server.Host + "&sessionTicket=T1&thumbprint=" + thumbprint);
+            first.WaitFor(Successful);
+            Assert.Contains("/sdk 200", server.Requests());
+
+            Proc second = s.Launch("-e", "vpxclient://somewhere?x=1");
+            Assert.True(second.WaitExit(15), "the second launcher hands the link over and ends");
+            first.WaitFor("[client] link somewhere?x=1", 10);
+
+            Wait.Until(() => (Session.RegistryValues(classes + "/shell/open/command").FirstOrDefault().Value ?? "").EndsWith("VpxClient.exe\" -e \"%1\""),
+                       10, () => "the vpxclient protocol in HKCR");
+         }
+      }
+
+      [Fact]
+      public void InsecureServerAsksFirst()
+      {
+         using (var s = new Session())
+         {
+            Server server = s.Server("--http");
+            Proc app = s.Launch("-s", server.Url, "-u", "root", "-p", "secret");
+            Screen.Keys("Insecure Login", "Return"); // No is the default
+            Screen.Keys("Login Aborted", "Return");
+            Screen.WaitGone("Login Aborted");
+            Assert.DoesNotContain("/sdk 200", server.Requests());
+
+            Screen.Click("&Login");
+            Screen.WaitFor("Insecure Login");
+            Screen.Click("&Yes");
+            app.WaitFor(Successful);
+            Assert.Contains("/sdk 200", server.Requests());
+         }
+      }
+
+      [Fact]
+      public void NewerServerOffersTheClientDownload()
+      {
+         using (var s = new Session())
+         {
+            Server server = s.Server("--version", "6", "--download-url", "https://*:{port}/client/installer.exe");
+            s.Launch("-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
+            Screen.Keys("Client Update", "alt+d"); // Download and Install
+            Screen.WaitFor("Client Installer"); // the download is complete; starting the installer fails here
+            string installer = Path.Combine(s.Tmp, "installer.exe");
+            Assert.Equal(256 * 1024, new FileInfo(installer).Length);
+            Assert.StartsWith("Client installer stand-in for client version 6", File.ReadAllText(installer));
+         }
+      }
+
+      [Fact]
+      public void LinkedServersAreSavedAsAGroupAndReused()
+      {
+         using (var s = new Session())
+         {
+            Server linked = s.Server();
+            Server server = s.Server("--linked", linked.Url + "/sdk");
+            string[] args = { "-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m" };
+            Proc first = s.Launch(args);
+            first.WaitFor(Successful);
+            Assert.Contains("/client/clients.xml 200", linked.Requests());
+            Assert.Equal("/sdk/linked 200", server.Requests()[1]); // the client was asked for the linked servers first
+            Wait.Until(() => s.Hkcu(LinkedVC).TryGetValue(server.Url, out string group) && group.Contains(linked.Url),
+                       10, () => "the group saved under " + LinkedVC);
+            first.Dispose();
+
+            int seen = server.Requests().Count, linkedSeen = linked.Requests().Count;
+            Proc second = s.Launch(args);
+            second.WaitFor(Successful);
+            Assert.Equal(new[] { "/client/clients.xml 200", "/sdk 200" }, server.Requests().Skip(seen).Take(2));
+            // After the login the group is fetched again in the background, to be used next time.
+            Wait.Until(() => linked.Requests().Count > linkedSeen, 10, () => "the group refreshed from " + linked.Url);
+            Wait.Until(() => s.Hkcu(LinkedVC).ContainsKey(server.Url), 10, () => "the group still saved for the next login");
+         }
+      }
+
+      [Fact]
+      public void LegacyServerStartsTheLegacyClient()
+      {
+         using (var s = new Session())
+         {
+            Server server = s.Server("--version", "2");
+            string[] args = { "-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m" };
+            Proc none = s.Launch(args); // out/ holds no version-2 client
+            Wait.Until(() => s.Log().Contains("Error launching client"), Wait.Login, () => "the error in the log");
+            Screen.WaitFor(ErrorStatus);
+            none.Dispose();
+
+            Proc app = s.LaunchFrom(s.Deploy("clients/2"), args);
+            app.WaitFor(Successful);
+            Assert.Contains("/sdk 200", server.Requests());
+         }
+      }
+
+      [Fact]
+      public void CancelStopsALoginAndTheNextOneWorks()
+      {
+         using (var s = new Session())
+         {
+            Server server = s.Server("--stall", "60");
+            Proc app = s.Launch("-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
+            server.WaitFor("holding GET /sdk");
+            Screen.Click("&Cancel");
+            app.WaitFor("[client] event Cancelled", 10);
+
+            Screen.Click("&Login");
+            app.WaitFor(Successful);
+            Assert.Contains("/sdk 200", server.Requests());
+         }
+      }
+   }
+}
