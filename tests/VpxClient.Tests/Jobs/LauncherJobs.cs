@@ -193,6 +193,19 @@ namespace VpxClient.Tests.Jobs
       }
 
       [Fact]
+      public void VI3ServerStartsItsClientWithoutLinkedServers()
+      {
+         using (var s = new Session())
+         {
+            Server server = s.Server("--version", "3", "--api-version", "2.5");
+            Proc app = s.LaunchFrom(s.Deploy("clients/3"), "-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
+            app.WaitFor(Successful);
+            Assert.Contains("/sdk 200", server.Requests());
+            Assert.DoesNotContain(server.Requests(), r => r.StartsWith("/sdk/linked"));
+         }
+      }
+
+      [Fact]
       public void CancelStopsALoginAndTheNextOneWorks()
       {
          using (var s = new Session())
