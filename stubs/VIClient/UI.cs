@@ -186,6 +186,7 @@ namespace VpxClient
             _handler("DownloadLinkedVc", group.ToArray());
          }
 
+         Trace(login.Description + ", locale " + (login.Locale ?? "(default)"));
          MainWindow window = new MainWindow(login.Description, login.Locale);
          window.Relogin += delegate { Raise("Relogin"); };
          window.Newlogin += delegate(string server) { Raise("Newlogin", server); };

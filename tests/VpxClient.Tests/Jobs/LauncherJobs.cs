@@ -100,8 +100,9 @@ namespace VpxClient.Tests.Jobs
                Directory.Delete(classes, true);
             }
             string thumbprint = string.Join(":", Enumerable.Range(0, 20).Select(i => server.Thumbprint.Substring(2 * i, 2)));
-            Proc first = s.Launch("-m", "-e", "vpxclient://?server=" + server.Host + "&sessionTicket=T1&thumbprint=" + thumbprint);
+            Proc first = s.Launch("-m", "-e", "vpxclient://?server=" + server.Host + "&sessionTicket=T1&locale=de_DE&thumbprint=" + thumbprint);
             first.WaitFor(Successful);
+            first.WaitFor("locale de_DE");
             Assert.Contains("/sdk 200", server.Requests());
 
             Proc second = s.Launch("-e", "vpxclient://somewhere?x=1");
