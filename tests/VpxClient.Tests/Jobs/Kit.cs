@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -358,6 +359,42 @@ namespace VpxClient.Tests.Jobs
          Thread.Sleep(300); // a window just mapped may not take input yet
          Xdotool("mousemove", "--window", id, "6", "6", "click", "1");
       }
+
+      /// <summary>Asks the window of that name to close, as a window manager's close button does.</summary>
+      public static void Close(string name)
+      {
+         IntPtr display = XOpenDisplay(null);
+         try
+         {
+            var message = new XClientMessageEvent { type = 33 /* ClientMessage */, format = 32 };
+            message.window = new IntPtr(long.Parse(WaitFor(name)));
+            message.message_type = XInternAtom(display, "WM_PROTOCOLS", false);
+            message.data0 = XInternAtom(display, "WM_DELETE_WINDOW", false);
+            XSendEvent(display, message.window, false, IntPtr.Zero, ref message);
+            XFlush(display);
+         }
+         finally
+         {
+            XCloseDisplay(display);
+         }
+      }
+
+      [StructLayout(LayoutKind.Sequential, Size = 192)] // the size of an XEvent
+      private struct XClientMessageEvent
+      {
+         public int type;
+         public IntPtr serial;
+         public int send_event;
+         public IntPtr display, window, message_type;
+         public int format;
+         public IntPtr data0;
+      }
+
+      [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(string name);
+      [DllImport("libX11.so.6")] private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+      [DllImport("libX11.so.6")] private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref XClientMessageEvent e);
+      [DllImport("libX11.so.6")] private static extern int XFlush(IntPtr display);
+      [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
 
       private static string Xdotool(params string[] args)
       {

@@ -24,6 +24,9 @@ namespace VpxClient.Tests.Jobs
             Proc app = s.Launch("-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
             app.WaitFor(Successful);
             Assert.Contains("/sdk 200", server.Requests());
+            Screen.WaitGone("&Login");
+            Screen.Close("Client"); // the client's window; the login window is hidden
+            Assert.True(app.WaitExit(15), "the launcher ends with the client");
          }
       }
 
