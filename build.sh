@@ -11,10 +11,11 @@ grep -q ' viserver$' /etc/hosts || echo '127.0.0.1 viserver' >> /etc/hosts
 dotnet build src/VpxClient.csproj -nologo -v q -clp:NoSummary
 gcc -shared -fPIC -o out/Launcher/libwinapi.so stubs/winapi.c
 dotnet build stubs/VIClient/VIClient.csproj -nologo -v q -clp:NoSummary -p:ClientVersion=5.0
-# Version-2 and version-3 clients outside the deployment (out/clients is no client folder):
+# Version-2, 3 and 4.0 clients outside the deployment (out/clients is no client folder):
 # the process tests (tests/VpxClient.Tests/Jobs) copy them into deployment trees of their own.
 dotnet build stubs/VIClient/VIClient.csproj -nologo -v q -clp:NoSummary -p:ClientVersion=2 -p:OutputPath="$PWD/out/clients/2/"
 dotnet build stubs/VIClient/VIClient.csproj -nologo -v q -clp:NoSummary -p:ClientVersion=3 -p:OutputPath="$PWD/out/clients/3/"
+dotnet build stubs/VIClient/VIClient.csproj -nologo -v q -clp:NoSummary -p:ClientVersion=4.0 -p:OutputPath="$PWD/out/clients/4.0/"
 # Installer stand-in: the value that Validator.UseTls12 reads.
 csharp -e 'Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvteTo, Inc.\EvteTo Virtual Infrastructure Client").SetValue("VIClientRootPath", System.IO.Path.GetFullPath("out") + "/");'
 if [ "$1" = test ]; then

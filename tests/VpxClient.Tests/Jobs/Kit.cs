@@ -183,7 +183,7 @@ namespace VpxClient.Tests.Jobs
          Directory.CreateDirectory(to);
          foreach (string file in Directory.GetFiles(from))
          {
-            File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
          }
       }
 

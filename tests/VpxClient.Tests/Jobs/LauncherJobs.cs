@@ -179,6 +179,32 @@ namespace VpxClient.Tests.Jobs
       }
 
       [Fact]
+      public void LinkedServersOfVersions4And5AreWarnedAbout()
+      {
+         using (var s = new Session())
+         {
+            Server linked = s.Server("--version", "4");
+            Server server = s.Server("--linked", linked.Url + "/sdk");
+            s.Deploy("clients/4.0");
+            Proc app = s.LaunchFrom(s.Deploy("5.0"), "-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
+            app.WaitFor(Successful);
+            Assert.Contains("Unsupported Configuration:", s.Log());
+         }
+      }
+
+      [Fact]
+      public void LinkedServerNeedingAnotherClientOffersTheDownload()
+      {
+         using (var s = new Session())
+         {
+            Server linked = s.Server("--version", "6", "--download-url", "https://*:{port}/client/installer.exe");
+            Server server = s.Server("--linked", linked.Url + "/sdk");
+            s.Launch("-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
+            Screen.WaitFor("Client Update");
+         }
+      }
+
+      [Fact]
       public void LegacyServerStartsTheLegacyClient()
       {
          using (var s = new Session())
