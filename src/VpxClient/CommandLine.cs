@@ -16,21 +16,8 @@ namespace VpxClient
       /// Parses this process's own arguments, without the program path that comes first.
       /// </summary>
       public CommandLine()
-         : this(GetProcessArguments())
+         : this(VpxClient.Login.ClientAppObject.GetCommandLineArgs())
       {
-      }
-
-      private static string[] GetProcessArguments()
-      {
-         string[] allArgs = Environment.GetCommandLineArgs();
-         if (allArgs.Length <= 1)
-         {
-            return new string[0];
-         }
-
-         string[] result = new string[allArgs.Length - 1];
-         Array.Copy(allArgs, 1, result, 0, result.Length);
-         return result;
       }
 
       public CommandLine(string[] arguments)

@@ -140,7 +140,7 @@ namespace VpxClient.Login
             }
         }
 
-        private static string[] GetCommandLineArgs()
+        internal static string[] GetCommandLineArgs()
         {
             string[] allArgs = Environment.GetCommandLineArgs(); //Dont use Environment.GetCommandLineArgs via .Net Remoting! 
             //Since passwords in the command line will be there and risk ending up in the .Net Remoting Channel log 
