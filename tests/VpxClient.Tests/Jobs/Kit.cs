@@ -45,7 +45,7 @@ namespace VpxClient.Tests.Jobs
    /// <summary>A private HOME and temp folder; the processes started in it end with it.</summary>
    internal sealed class Session : IDisposable
    {
-      public static readonly string Root = FindRoot();
+      public static readonly string Root = Parts.StandIn.RepoDir;
       public readonly string Dir = Path.Combine(Path.GetTempPath(), "vpxjob-" + Guid.NewGuid().ToString("N"));
       private readonly List<Proc> _procs = new List<Proc>();
 
@@ -63,7 +63,7 @@ namespace VpxClient.Tests.Jobs
       /// <summary>Starts the server stand-in on a free port ("{port}" in an argument stands for it).</summary>
       public Server Server(params string[] args)
       {
-         int port = FreePort();
+         int port = Parts.StandIn.FreePort();
          var all = new List<string> { Path.Combine(Root, "stubs", "viserver.py"), "--port", port.ToString() };
          all.AddRange(args.Select(a => a.Replace("{port}", port.ToString())));
          var server = new Server(Info("python3", all), port, !args.Contains("--http"));
@@ -185,28 +185,6 @@ namespace VpxClient.Tests.Jobs
          {
             File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
          }
-      }
-
-      private static int FreePort()
-      {
-         var listener = new TcpListener(IPAddress.Loopback, 0);
-         listener.Start();
-         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-         listener.Stop();
-         return port;
-      }
-
-      private static string FindRoot()
-      {
-         // out/Tests/.. /.. ; the runner may shadow-copy the assembly, its base folder stays.
-         for (string dir = AppDomain.CurrentDomain.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir.TrimEnd('/')))
-         {
-            if (File.Exists(Path.Combine(dir, "stubs", "viserver.py")))
-            {
-               return dir;
-            }
-         }
-         throw new InvalidOperationException("repository root not found above " + AppDomain.CurrentDomain.BaseDirectory);
       }
    }
 
