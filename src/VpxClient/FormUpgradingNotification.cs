@@ -317,7 +317,7 @@ namespace VpxClient
                 browser.Description = Resources.FormUpgradingNotification_Save_FolderDescription;
                 browser.ShowNewFolderButton = true;
 
-                if (browser.ShowDialog() != DialogResult.OK) { return; }
+                if (browser.ShowDialog() != DialogResult.OK) { DialogResult = DialogResult.Cancel; return; }
                 // Initialize UI and let the user know we're starting
                 mProgress.Enabled = true;
                 
@@ -468,7 +468,6 @@ namespace VpxClient
             // mSave
             // 
             resources.ApplyResources(this.mSave, "mSave");
-            this.mSave.DialogResult = System.Windows.Forms.DialogResult.Cancel;
             this.mSave.Name = "mSave";
             this.mSave.Click += new System.EventHandler(this.mBtnSave_Click);
             // 

@@ -330,12 +330,12 @@ namespace VpxClient.Tests.Jobs
          Xdotool("type", "--delay", "30", text);
       }
 
-      /// <summary>Clicks a button (any window) of that name with the mouse.</summary>
-      public static void Click(string name)
+      /// <summary>Clicks a button (any window) of that name with the mouse, or a point of it.</summary>
+      public static void Click(string name, int x = 6, int y = 6)
       {
          string id = WaitFor(name);
          Thread.Sleep(300); // a window just mapped may not take input yet
-         Xdotool("mousemove", "--window", id, "6", "6", "click", "1");
+         Xdotool("mousemove", "--window", id, x.ToString(), y.ToString(), "click", "1");
       }
 
       /// <summary>Asks the window of that name to close, as a window manager's close button does.</summary>

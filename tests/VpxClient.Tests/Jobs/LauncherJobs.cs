@@ -153,6 +153,41 @@ namespace VpxClient.Tests.Jobs
       }
 
       [Fact]
+      public void NewerServersClientInstallerIsSavedToAChosenFolder()
+      {
+         using (var s = new Session())
+         {
+            string installer = Path.Combine(s.Dir, "served.exe");
+            File.WriteAllBytes(installer, Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray());
+            Server server = s.Server("--version", "6", "--api-version", "6.0", "--installer", installer,
+                                     "--download-url", "https://*:{port}/client/installer.exe");
+            Proc app = s.Launch("-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
+            Screen.Keys("Client Update", "alt+s"); // Save Installer...
+            Screen.Click("Browse For Folder", 100, 86); // "Personal", the home folder
+            Screen.Click("OK");
+            Screen.WaitFor("Installer Saved To Local Directory");
+            Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(Path.Combine(s.Home, "installer-6.0.exe")));
+            Screen.Click("OK");
+            Assert.True(app.WaitExit(10), "the launcher closes once the installer is saved");
+         }
+      }
+
+      [Fact]
+      public void MissingInstallerIsReported()
+      {
+         using (var s = new Session())
+         {
+            Server other = s.Server("--http");
+            Server server = s.Server("--version", "6", "--download-url", other.Url + "/client/installer.exe");
+            s.Launch("-s", server.Host, "-u", "root", "-p", "secret", "-i");
+            Screen.Keys("Client Update", "alt+d");
+            Screen.WaitFor("Saving the client files failed");
+            Assert.Contains("/client/installer.exe 404", other.Requests());
+            Assert.Contains("Downloading the client installer from " + other.Host + " failed", s.Log());
+         }
+      }
+
+      [Fact]
       public void LinkedServersAreSavedAsAGroupAndReused()
       {
          using (var s = new Session())
