@@ -350,7 +350,6 @@ namespace VpxClient
 
                     _downloadWorkers.Add(worker, 0);
                 }
-                DialogResult = DialogResult.None;
             }
         }
 
