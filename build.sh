@@ -9,7 +9,7 @@ export TEMP=${TEMP:-/tmp}
 # network address, where the stand-in server does not listen: 127.0.0.1 gets one more name.
 grep -q ' viserver$' /etc/hosts || echo '127.0.0.1 viserver' >> /etc/hosts
 dotnet build src/VpxClient.csproj -nologo -v q -clp:NoSummary
-gcc -shared -fPIC -o out/Launcher/libwinapi.so stubs/winapi.c
+gcc -shared -fPIC -o out/Launcher/libwinapi.so stubs/winapi.c -lX11
 dotnet build stubs/VIClient/VIClient.csproj -nologo -v q -clp:NoSummary -p:ClientVersion=5.0
 # Version-2, 3 and 4.0 clients outside the deployment (out/clients is no client folder):
 # the process tests (tests/VpxClient.Tests/Jobs) copy them into deployment trees of their own.

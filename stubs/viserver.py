@@ -4,8 +4,10 @@
 It serves only what the launcher and the client stand-in ask for, on 127.0.0.1:
   GET /client/clients.xml   the <clientConnection> element ClientsXml.ParseXml reads
   GET <path of --download-url>   the client installer (DownloadWorker)
-  GET /sdk                  200 for the right user/password (HTTP Basic) or an accepted
-                            session ticket (header X-Session-Ticket), 401 otherwise
+  GET /sdk                  200 for the right user/password (HTTP Basic), an accepted
+                            session ticket (header X-Session-Ticket) or, for a pass-through
+                            login, the accepted user as the session's user (header
+                            X-Session-User, in place of the Windows session's token), 401 otherwise
   GET /sdk/linked           the linked server URLs, one a line
                             (--stall S holds the answer to the first GET /sdk S seconds)
 Anything else is 404. HTTPS (TLS 1.2, a self-signed certificate for CN=localhost made with
@@ -146,6 +148,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         ticket = self.headers.get("X-Session-Ticket")
         if ticket is not None:
             return ticket in opts.ticket
+        session_user = self.headers.get("X-Session-User")
+        if session_user is not None:
+            return session_user == opts.user
         auth = self.headers.get("Authorization", "")
         scheme, _, value = auth.partition(" ")
         if scheme.lower() != "basic":

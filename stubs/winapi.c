@@ -1,14 +1,34 @@
 /*
  * Stand-in for the Windows API (user32.dll / kernel32.dll) functions the launcher P/Invokes
  * through WinUserCall and FormVpxConnect. Under Mono the launcher's App.config maps both DLLs to
- * this library with <dllmap>. Build: gcc -shared -fPIC -o libwinapi.so stubs/winapi.c
+ * this library with <dllmap>. GetKeyState reads the keyboard of the X display ($DISPLAY) the
+ * launcher runs on. Build: gcc -shared -fPIC -o libwinapi.so stubs/winapi.c -lX11
  */
+#include <X11/XKBlib.h>
+#include <X11/keysym.h>
 
-/* user32: key state of a virtual key. No key is ever down or toggled here (Caps Lock reads off). */
+#define VK_CAPITAL 0x14
+
+static Display *display;
+
+/* user32: key state of a virtual key: the low-order bit while the key is toggled on, the
+ * high-order bit while it is held down. Caps Lock is the one key asked for; others read 0. */
 short GetKeyState(int nVirtKey)
 {
-    (void)nVirtKey;
-    return 0;
+    XkbStateRec xkb;
+    char keys[32];
+    KeyCode code;
+    short state = 0;
+
+    if (nVirtKey != VK_CAPITAL || (display == NULL && (display = XOpenDisplay(NULL)) == NULL))
+        return 0;
+    if (XkbGetState(display, XkbUseCoreKbd, &xkb) == Success && (xkb.locked_mods & LockMask))
+        state |= 1;
+    code = XKeysymToKeycode(display, XK_Caps_Lock);
+    XQueryKeymap(display, keys);
+    if (code != 0 && (keys[code / 8] & (1 << (code % 8))))
+        state |= (short)0x8000;
+    return state;
 }
 
 /* user32: plays a system sound. There is no sound device to ring; report success. */

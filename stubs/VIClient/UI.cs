@@ -2,6 +2,7 @@
 // creates in the client AppDomain and drives through VIClientObj (CreateInstance, SetValidator,
 // StartUpSecure, StartUpIfNotMultiVcSecure, RequestCancel, Dispose). It logs in to the server
 // stand-in's /sdk, asks /sdk/linked, publishes the ClientHub and shows a plain main window.
+// A pass-through login presents the logged-on user (header X-Session-User) for the session's token.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -429,8 +430,8 @@ namespace VpxClient
             }
             else if (_passthrough)
             {
-               // The logged-on user's own credentials; the server stand-in accepts none of these.
-               request.UseDefaultCredentials = true;
+               // In place of the Windows session's token: the logged-on user, whom the server stand-in checks.
+               request.Headers["X-Session-User"] = Environment.UserName;
             }
             else
             {

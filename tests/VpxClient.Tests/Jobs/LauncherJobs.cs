@@ -3,6 +3,7 @@
 // (stubs/VIClient), whose "[client] ..." lines come out on the launcher's stderr.
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace VpxClient.Tests.Jobs
@@ -14,6 +15,8 @@ namespace VpxClient.Tests.Jobs
       private const string ErrorStatus = "Failed to connect to this server.";
       private const string SslIgnore = @"Software\EvteTo\Virtual Infrastructure Client\Preferences\UI\SSLIgnore";
       private const string LinkedVC = @"Software\EvteTo\Virtual Infrastructure Client\Preferences\UI\LinkedVC";
+      private const string Preferences = @"Software\EvteTo\EvteTo Infrastructure Client\Preferences";
+      private const string CapsLock = "Caps Lock is on.";
 
       [Fact]
       public void LogsIn()
@@ -40,6 +43,53 @@ namespace VpxClient.Tests.Jobs
             app.WaitFor("[client] event InvalidLogin");
             Assert.Contains("/sdk 401", server.Requests());
             Screen.WaitFor(ErrorStatus);
+         }
+      }
+
+      [Fact]
+      public void PassthroughLoginIsCheckedForTheSessionsUser()
+      {
+         using (var s = new Session())
+         {
+            Server server = s.Server(), other = s.Server("--user", "someoneelse");
+            Proc app = s.Launch("-i", "-m");
+            Screen.Keys("Client", "alt+s");
+            Screen.Type(server.Host);
+            Screen.Keys("Client", "alt+w"); // Use Windows session credentials
+            Screen.Click("&Login");
+            app.WaitFor("[client] Connected to viserver as root"); // the tests run as root
+            Assert.Contains("/sdk 200", server.Requests());
+            Wait.Until(() => s.Hkcu(Preferences).TryGetValue("PassthroughConnections", out string hosts) && hosts == server.Host,
+                       10, () => "the server remembered under PassthroughConnections");
+            app.Dispose();
+
+            Proc refused = s.Launch("-s", other.Host, "-passthroughAuth", "-i", "-m");
+            refused.WaitFor("[client] event InvalidLogin");
+            Assert.Contains("/sdk 401", other.Requests());
+            Screen.WaitFor(ErrorStatus);
+         }
+      }
+
+      [Fact]
+      public void CapsLockIsHintedInThePassword()
+      {
+         using (var s = new Session())
+         {
+            s.Launch("-m");
+            try
+            {
+               Screen.Keys("Client", "Caps_Lock", "alt+p");
+               Screen.WaitFor(CapsLock, 10);
+               Screen.Keys("Client", "Tab");
+               Screen.WaitGone(CapsLock);
+            }
+            finally
+            {
+               Screen.Keys("Client", "Caps_Lock"); // the X display's Caps Lock is shared by the tests
+            }
+            Screen.Keys("Client", "alt+p");
+            Thread.Sleep(1000);
+            Assert.Null(Screen.Find(CapsLock));
          }
       }
 
