@@ -138,6 +138,7 @@ namespace VpxClient
             mProgress.Maximum = 100 * _listClientXml.Count;
 
             mBtnDownload.Enabled = false;
+            mSave.Enabled = false;
 
             DownloadWorker worker;
             foreach (ClientsXml listClientXml in _listClientXml)
@@ -197,7 +198,8 @@ namespace VpxClient
             else if (e.Error != null)
             {
                 HandleDownloadErrors(worker, e.Error);
-                return;
+                // The last worker to end may be a failed one: the others' installers still run.
+                if (_errorCount == _listClientXml.Count || _downloadWorkers.Count != 0) { return; }
             }
             else
             {
@@ -209,32 +211,32 @@ namespace VpxClient
                 _installerPaths.Add(installPath);
 
                 if (_downloadWorkers.Count != 0) { return; }
+            }
 
-                // Notify the upgrade is complete
-                string msg = Resources.FormUpgradingNotification_Complete;
-                string caption = Resources.FormUpgradingNotification_Complete_Caption;
-                MessageBox.Show(this, msg, caption);
-                
-                try
-                {
-                    // Use batch script to run the install file
-                    // Batch script to run the install file silently
-                    // We use a batch script since the client is not allowed to upgrade viclient.exe
-                    Process.Start(new ProcessStartInfo() { WindowStyle = ProcessWindowStyle.Hidden, FileName = BuildBatchScript(_installerPaths) });
-                }
-                catch (Exception exp)
-                {
-                    Log.Trace("Error starting the installer", exp);
+            // Notify the upgrade is complete
+            string msg = Resources.FormUpgradingNotification_Complete;
+            string caption = Resources.FormUpgradingNotification_Complete_Caption;
+            MessageBox.Show(this, msg, caption);
+            
+            try
+            {
+                // Use batch script to run the install file
+                // Batch script to run the install file silently
+                // We use a batch script since the client is not allowed to upgrade viclient.exe
+                Process.Start(new ProcessStartInfo() { WindowStyle = ProcessWindowStyle.Hidden, FileName = BuildBatchScript(_installerPaths) });
+            }
+            catch (Exception exp)
+            {
+                Log.Trace("Error starting the installer", exp);
 
-                    Dialogs.ShowError(Resources.FormUpgradingNotification_InstallerFailed, Resources.FormUpgradingNotification_InstallerFailed_Caption);
+                Dialogs.ShowError(Resources.FormUpgradingNotification_InstallerFailed, Resources.FormUpgradingNotification_InstallerFailed_Caption);
 
-                    DialogResult = DialogResult.Abort;
-                    return;
-                }
-
-                DialogResult = DialogResult.OK;
+                DialogResult = DialogResult.Abort;
                 return;
             }
+
+            DialogResult = DialogResult.OK;
+            return;
         }
 
         // We use a batch script to install MSIs from all the Virtual Centers
@@ -368,7 +370,8 @@ namespace VpxClient
             else if (e.Error != null)
             {
                 HandleDownloadErrors(worker, e.Error);
-                return;
+                // The last worker to end may be a failed one: the others' files are saved.
+                if (_errorCount == _listClientXml.Count || _downloadWorkers.Count != 0) { return; }
             }
             else
             {
@@ -376,15 +379,15 @@ namespace VpxClient
                 CleanUpDownloadWorker(worker);
                 
                 if (_downloadWorkers.Count != 0) { return; }
-
-                // Notify the upgrade is complete
-                string msg = Resources.FormUpgradingNotification_Save_Complete;
-                string caption = Resources.FormUpgradingNotification_Save_Complete_Caption;
-                MessageBox.Show(this, msg, caption);
-
-                DialogResult = DialogResult.OK;
-                return;
             }
+
+            // Notify the upgrade is complete
+            string msg = Resources.FormUpgradingNotification_Save_Complete;
+            string caption = Resources.FormUpgradingNotification_Save_Complete_Caption;
+            MessageBox.Show(this, msg, caption);
+
+            DialogResult = DialogResult.OK;
+            return;
         }
 
         private void HandleDownloadErrors(DownloadWorker dw, Exception exp)

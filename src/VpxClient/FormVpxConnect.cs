@@ -354,7 +354,7 @@ namespace VpxClient {
                   if (mPassthruConns.Contains(ServerName) && !newMark) {
                      mPassthruConns.Add(server);
                   }
-                  else if (newMark) {
+                  else if (newMark && !mPassthruConns.Contains(ServerName)) {
                      mPassthruConns.Remove(server);
                   }
 

@@ -122,7 +122,7 @@ namespace VpxClient
          {
             using ( RegistryKey k = GetUIKey() ) {
                if ( k != null ) {
-                  k.DeleteSubKey(name, false);
+                  k.DeleteValue(name, false);
                }
             }
          }

@@ -107,7 +107,7 @@ namespace VirtualInfrastructure.Exceptions
 
             // Catch all: fall back to an internal error.
             if (encasedException == null) {
-                encasedException = new InternalError(ex.Message, ex);
+                encasedException = new InternalError(ex != null ? ex.Message : null, ex);
             }
 
             // The result is never ex itself. It is always a fresh wrapper whose inner exception is

@@ -120,13 +120,12 @@ namespace VirtualInfrastructure.Utils {
       }
 
       /// <summary>
-      /// Returns 0 for an equal version, 1 when the first is newer, and -1 otherwise, including
-      /// when either side is null. For example, client versions "3" and "3" give 0 whatever their
-      /// patches are.
+      /// Returns 0 for an equal version and patch, 1 when the first is newer (an equal version with
+      /// a higher patch included), and -1 otherwise, including when either side is null.
       /// </summary>
       public static int CompareClientXml(ClientsXml clientXml1, ClientsXml clientXml2) {
          if (clientXml1 != null && clientXml2 != null) {
-            if (clientXml1.ExpectedClientVersion.CompareTo(clientXml2.ExpectedClientVersion) == 0 || (clientXml1.ExpectedClientVersion.Equals(clientXml2.ExpectedClientVersion) && clientXml1.ExpectedClientPatchVersion.CompareTo(clientXml2.ExpectedClientPatchVersion) == 0))
+            if (clientXml1.ExpectedClientVersion.CompareTo(clientXml2.ExpectedClientVersion) == 0 && (clientXml1.ExpectedClientVersion.Equals(clientXml2.ExpectedClientVersion) && clientXml1.ExpectedClientPatchVersion.CompareTo(clientXml2.ExpectedClientPatchVersion) == 0))
                return 0;
 
             if (clientXml1.ExpectedClientVersion.CompareTo(clientXml2.ExpectedClientVersion) > 0 || (clientXml1.ExpectedClientVersion.Equals(clientXml2.ExpectedClientVersion) && clientXml1.ExpectedClientPatchVersion.CompareTo(clientXml2.ExpectedClientPatchVersion) > 0))

@@ -350,7 +350,7 @@ namespace VirtualInfrastructure.Utils
          if (c1 != null && c2 != null)
          {
             // Versions are compared as strings, so "10" sorts before "9".
-            if (c1.ExpectedClientVersion.CompareTo(c2.ExpectedClientVersion) == 0 ||
+            if (c1.ExpectedClientVersion.CompareTo(c2.ExpectedClientVersion) == 0 &&
                (c1.ExpectedClientVersion.Equals(c2.ExpectedClientVersion) && (c1.ExpectedClientPatchVersion.CompareTo(c2.ExpectedClientPatchVersion) == 0)))
             {
                return 0;

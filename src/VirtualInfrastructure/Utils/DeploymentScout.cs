@@ -130,8 +130,8 @@ namespace VirtualInfrastructure.Utils
 
       /// <summary>
       /// Returns the folder of the VI.Utils.dll with the highest VIM version whose major number
-      /// equals the expected client version's major. clientInfo must carry a parsable
-      /// ExpectedClientVersion, because ev.Major is read without a null check.
+      /// equals the expected client version's major, and null when ExpectedClientVersion is
+      /// missing or unparsable.
       /// </summary>
       public static string GetSharedAssemblyPath(ClientsXml clientInfo)
       {
@@ -143,7 +143,7 @@ namespace VirtualInfrastructure.Utils
          foreach (UnitMetadata unit in _units)
          {
             // get only shared units
-            if (unit.VimVersion != null && unit.VimVersion.Major == ev.Major && 
+            if (unit.VimVersion != null && ev != null && unit.VimVersion.Major == ev.Major && 
                string.Equals(Path.GetFileName(unit.RelativePath), SHARED_NAME, StringComparison.OrdinalIgnoreCase))
             {
                candiates.Add(unit);
@@ -197,49 +197,62 @@ namespace VirtualInfrastructure.Utils
 
       /// <summary>
       /// Blocks until any running scan ends. If no list exists yet, it starts a Normal scan and
-      /// waits for it too.
+      /// waits for it too; the lock lets only the first of several callers start it.
       /// </summary>
       private static void EnsureInited()
       {
          _initDone.WaitOne();
-         if (_units == null)
+         lock (_initDone)
          {
-            _initDone.Reset();
-            InitInternal(InitMode.Normal);
-            _initDone.WaitOne();
+            if (_units == null)
+            {
+               _initDone.Reset();
+               InitInternal(InitMode.Normal);
+               _initDone.WaitOne();
+            }
          }
       }
 
       /// <summary>
-      /// Runs on a pool thread and always ends by signalling _initDone. If the scan throws, the
-      /// event stays reset and every waiter blocks.
+      /// Runs on a pool thread and always ends by signalling _initDone. If the scan throws, it is
+      /// logged and the list is left empty, so lookups find no install.
       /// </summary>
       private static void InitInternal(InitMode mode)
       {
          ThreadPool.QueueUserWorkItem(delegate(Object threadContext)
          {
-            if (mode == InitMode.Recreate)
+            try
             {
-               // Recreate wipes every cached entry first, so the sync that follows has to inspect
-               // every file again.
-               UnitMetadata.Repository.DeleteAll();
-            }
+               if (mode == InitMode.Recreate)
+               {
+                  // Recreate wipes every cached entry first, so the sync that follows has to inspect
+                  // every file again.
+                  UnitMetadata.Repository.DeleteAll();
+               }
 
-            if (mode == InitMode.NoRecheck)
-            {
-               // read the metadata from registry and that's it
-               _units = UnitMetadata.Repository.ReadFromRegistry();
+               if (mode == InitMode.NoRecheck)
+               {
+                  // read the metadata from registry and that's it
+                  _units = UnitMetadata.Repository.ReadFromRegistry();
+               }
+               else
+               {
+                  // synchronize the metadata from registry with the file system
+                  DiscoveryCache cache = new DiscoveryCache();
+                  cache.Sync(GetVICAssembliesFolders(), VERSIONED_UNITS[0]); // sync with client binaries
+                  cache.Sync(GetSharedAssembliesFolders(), SHARED_UNITS[0]); // sync with shared binaries
+                  _units = cache.EndSync();
+               }
             }
-            else
+            catch (Exception e)
             {
-               // synchronize the metadata from registry with the file system
-               DiscoveryCache cache = new DiscoveryCache();
-               cache.Sync(GetVICAssembliesFolders(), VERSIONED_UNITS[0]); // sync with client binaries
-               cache.Sync(GetSharedAssembliesFolders(), SHARED_UNITS[0]); // sync with shared binaries
-               _units = cache.EndSync();
+               Log.Trace(e);
+               _units = new List<UnitMetadata>();
             }
-
-            _initDone.Set();
+            finally
+            {
+               _initDone.Set();
+            }
          });
       }
 

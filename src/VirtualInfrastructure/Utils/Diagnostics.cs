@@ -152,6 +152,10 @@ namespace VirtualInfrastructure.Utils
          int numFrames = NumFramesToSkip(skipPastType, stackTrace);
 
          StackFrame frame = stackTrace.GetFrame(numFrames);
+         if (frame == null)
+         {
+            return string.Empty;
+         }
 
          string function = string.Format("{0}.{1}", 
             frame.GetMethod().DeclaringType.FullName, 

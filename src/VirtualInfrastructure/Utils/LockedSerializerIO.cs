@@ -135,6 +135,7 @@ namespace VirtualInfrastructure.Utils
         catch ( Exception exp )
         {
            string msg = string.Format( "Error occured saving {0} \n{1}", _fileName, exp);
+           throw new IOException( msg, exp );
         }
      }
 

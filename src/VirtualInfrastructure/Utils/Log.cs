@@ -365,20 +365,21 @@ public enum TraceType
                   return;
                }
 
-               FileStream file = new FileStream(fileName, FileMode.Append);
-               StreamWriter logFile = new StreamWriter(file);
-
-               // Only text with a "\n" preceded by a non-"\r" character is rewritten; then every
-               // "\r?\n" becomes Environment.NewLine. For example, "a\nb" becomes "a\r\nb". A "\n"
-               // at the very start does not trigger the rewrite.
-               if ( INVALID_ENDL.Match(line).Success )
+               using (FileStream file = new FileStream(fileName, FileMode.Append))
+               using (StreamWriter logFile = new StreamWriter(file))
                {
-                  line = ENDL_REGEX.Replace(line, Log.NEW_LINE);
+                  // Only text with a "\n" preceded by a non-"\r" character is rewritten; then every
+                  // "\r?\n" becomes Environment.NewLine. For example, "a\nb" becomes "a\r\nb". A "\n"
+                  // at the very start does not trigger the rewrite.
+                  if ( INVALID_ENDL.Match(line).Success )
+                  {
+                     line = ENDL_REGEX.Replace(line, Log.NEW_LINE);
+                  }
+
+                  logFile.WriteLine(line);
+
+                  logFile.Close();
                }
-
-               logFile.WriteLine(line);
-
-               logFile.Close();
             }
          }
          catch(Exception)

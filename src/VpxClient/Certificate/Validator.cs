@@ -315,6 +315,7 @@ namespace VpxClient.Certificate
          reg32OnRegistry64Machines = Registry.LocalMachine;
 
          regUninstall = reg32OnRegistry64Machines.OpenSubKey(strVIKey);
+         if (regUninstall == null) return bRet;
 
          String strProgramDir = (String)regUninstall.GetValue("VIClientRootPath");
 
@@ -343,8 +344,7 @@ namespace VpxClient.Certificate
       private void StartValidation()
 		{
          if (UseTls12() == true)
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 |
-                                                SecurityProtocolType.Tls |
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
                                                 SecurityProtocolType.Tls11 |
                                                 SecurityProtocolType.Tls12;
 

@@ -65,6 +65,7 @@ namespace VpxClient.Login
             _commandLine = old._commandLine;
             _logFileName = old._logFileName;
             _connectForm = old._connectForm;
+            _connSpec = old._connSpec;
             _validator = old._validator;
 			_sslHandler = old._sslHandler;
 

@@ -139,7 +139,7 @@ namespace VpxClient.Login
             else
             { 
                 _disposeRun = true;
-                ThreadPool.QueueUserWorkItem(delegate(object o1) { try { Dispose(); } catch { } });
+                ThreadPool.QueueUserWorkItem(delegate(object o1) { try { LateCall("Dispose"); } catch { } });
                 _currentInClientAppDomain.Post(delegate(object o1) { Application.ExitThread(); }, null); 
             }
         }

@@ -14,11 +14,11 @@ namespace VpxClient.Win32
         public int cbSize;
         public int uFlags;
         public IntPtr hWnd;
-        public int uID;
+        public IntPtr uID;
         public RECT rect;
-        public int hinst;
+        public IntPtr hinst;
         [MarshalAs(UnmanagedType.LPWStr)]
         public string pszText;
-        public int lParam;
+        public IntPtr lParam;
     }
 }

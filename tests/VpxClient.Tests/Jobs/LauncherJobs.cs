@@ -61,6 +61,20 @@ namespace VpxClient.Tests.Jobs
             Assert.Contains("/sdk 200", server.Requests());
             Wait.Until(() => s.Hkcu(Preferences).TryGetValue("PassthroughConnections", out string hosts) && hosts == server.Host,
                        10, () => "the server remembered under PassthroughConnections");
+
+            // A server the client names takes the mark of the one before, and keeps its own.
+            Server second = s.Server();
+            int logins = 1;
+            foreach (Server next in new[] { second, server })
+            {
+               Screen.WaitGone("&Login");
+               Screen.Keys("Client", "Tab", "Tab"); // the client window: its server box
+               Screen.Type(next.Host);
+               Screen.Keys("Client", "Return"); // Newlogin
+               Screen.Click("&Login");
+               app.WaitFor("[client] Connected to viserver as root", count: ++logins);
+            }
+            Assert.Equal(new[] { server.Host, second.Host }.OrderBy(h => h), s.Hkcu(Preferences)["PassthroughConnections"].Split(',').OrderBy(h => h));
             app.Dispose();
 
             Proc refused = s.Launch("-s", other.Host, "-passthroughAuth", "-i", "-m");
@@ -193,7 +207,11 @@ namespace VpxClient.Tests.Jobs
          using (var s = new Session())
          {
             Server server = s.Server("--version", "6", "--download-url", "https://*:{port}/client/installer.exe");
-            s.Launch("-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
+            string launcher = s.Deploy("5.0");
+            // A file under a client's name that is no assembly: the scan of the clients fails.
+            Directory.CreateDirectory(Path.Combine(s.Dir, "deploy", "9.0"));
+            File.WriteAllText(Path.Combine(s.Dir, "deploy", "9.0", "VIClient.DLL"), "no assembly");
+            s.LaunchFrom(launcher, "-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
             Screen.Keys("Client Update", "alt+d"); // Download and Install
             Screen.WaitFor("Client Installer"); // the download is complete; starting the installer fails here
             string installer = Path.Combine(s.Tmp, "installer.exe");
@@ -282,10 +300,16 @@ namespace VpxClient.Tests.Jobs
       {
          using (var s = new Session())
          {
+            Server slow = s.Server("--http", "--stall", "5"); // its /sdk refuses the download, 5 s late
             Server linked = s.Server("--version", "6", "--download-url", "https://*:{port}/client/installer.exe");
-            Server server = s.Server("--linked", linked.Url + "/sdk");
+            Server failing = s.Server("--version", "7", "--download-url", slow.Url + "/sdk");
+            Server server = s.Server("--linked", linked.Url + "/sdk", "--linked", failing.Url + "/sdk");
             s.Launch("-s", server.Host, "-u", "root", "-p", "secret", "-i", "-m");
-            Screen.WaitFor("Client Update");
+            Screen.Click("Upgrade Client");
+            Screen.Click("Save Installer..."); // off while the downloads run
+            Thread.Sleep(1000);
+            Assert.Null(Screen.Find("Browse For Folder"));
+            Screen.WaitFor("Client Installer"); // the failed download ended last; the other one is complete
          }
       }
 

@@ -3,9 +3,11 @@ using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using VirtualInfrastructure.Utils.ClientHub;
 using VpxClient.Certificate;
 using VpxClient.Login;
+using VpxClient.Utils.Authenticode;
 using Xunit;
 
 namespace VpxClient.Tests.Parts
@@ -66,6 +68,31 @@ namespace VpxClient.Tests.Parts
             if (button != null) button.PerformClick(); else form.Close();
          });
          Assert.Equal(typeof(FormLoginCertificateProblem), promptType);
+      }
+
+      [Fact]
+      public void OnlyChainErrorsWithoutAFaultInTheChainPassAsNoPolicyError()
+      {
+         X509Chain chain = new X509Chain(); // built for nothing: no chain status
+         Assert.True(SslUtil.HasNoPolicyError(SslPolicyErrors.RemoteCertificateChainErrors, chain));
+         Assert.False(SslUtil.HasNoPolicyError(SslPolicyErrors.RemoteCertificateNameMismatch, chain));
+         Assert.False(SslUtil.HasNoPolicyError(SslPolicyErrors.RemoteCertificateNotAvailable, chain));
+      }
+
+      [Fact]
+      public void ValidatorStartsOnAMachineWithoutTheInstallKey()
+      {
+         const string install = @"SOFTWARE\EvteTo, Inc.\EvteTo Virtual Infrastructure Client";
+         object root = Registry.LocalMachine.OpenSubKey(install).GetValue("VIClientRootPath");
+         Registry.LocalMachine.DeleteSubKeyTree(install);
+         try
+         {
+            Ui.Run(() => new Validator(null).Dispose(), null);
+         }
+         finally
+         {
+            Registry.LocalMachine.CreateSubKey(install).SetValue("VIClientRootPath", root);
+         }
       }
 
       [Fact]

@@ -59,6 +59,9 @@ namespace VpxClient.Tests.Parts
             Ui.Run(() => result = ask(), answer);
             Assert.Equal(DialogResult.Yes, result);
             Assert.Equal(2, texts.Count);
+
+            Util.RegKey.RemoveUIProp(messageKey);
+            Assert.Null(Util.RegKey.GetUIProp(messageKey));
          }
          finally
          {

@@ -107,6 +107,31 @@ namespace VpxClient.Tests.Parts
       }
 
       [Fact]
+      public void ServersOfOneClientVersionAreOrderedByTheirPatch()
+      {
+         string host = "parts-p-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+         ClientsXml older = Descriptor("https", host, 1, "5", "1.0.0");
+         ClientsXml newer = Descriptor("https", host, 2, "5", "1.1.0");
+         Assert.Equal(new[] { 1, -1, 0 }, new[] { ClientDllScanner.CompareClientXml(newer, older),
+            ClientDllScanner.CompareClientXml(older, newer), ClientDllScanner.CompareClientXml(newer, newer) });
+         try
+         {
+            older.Save();
+            newer.Save();
+            Assert.Equal(new[] { 1, -1 }, new[] { ClientsXml.CompareServicesStrangely(newer.URL, older.URL),
+               ClientsXml.CompareServicesStrangely(older.URL, newer.URL) });
+         }
+         finally
+         {
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(ClientsXml.REGISTRY_KEY, true))
+            {
+               k.DeleteValue(older.URL, false);
+               k.DeleteValue(newer.URL, false);
+            }
+         }
+      }
+
+      [Fact]
       public void InstalledClientsAreNeitherUpgradedNorMissedByTheLauncher()
       {
          // out/5.0 holds the client stand-in for version 5.

@@ -69,7 +69,7 @@ namespace VpxClient.Utils.Authenticode
 
             // This confirms the signing entity is the assembly's company despite any other verification.
             // e.g. if someone steals the cert, we still catch the manual modification of the files.
-            if (_certificate.SubjectName.Name.ToLower().Contains(strCompanyName.ToLower()) == false)
+            if (String.Equals(_certificate.GetNameInfo(X509NameType.SimpleName, false), strCompanyName, StringComparison.OrdinalIgnoreCase) == false)
             {
                Log.Trace("CertificateVerifier.Verify failed because this binary is not signed by EvteTo.", Log.TraceType.Error);
                return false;

@@ -29,6 +29,8 @@ namespace VpxClient.Utils.Authenticode
       {
          if (policyError == SslPolicyErrors.None) return true;
 
+         if (policyError != SslPolicyErrors.RemoteCertificateChainErrors) return false;
+
          if (chain == null || chain.ChainStatus == null) return false;
 
          List<X509ChainStatus> errors = new List<X509ChainStatus>();
