@@ -200,7 +200,7 @@ namespace VpxClient.Certificate
             SendOrPostCallback showUI = null;
 				using (var winEvt = new ManualResetEvent(false))
 				{
-					if (showUI == null) showUI = delegate
+					showUI = delegate
 					{
                   if (Interlocked.Increment(ref state.showUIInProgress) != 1) return;
 
@@ -305,19 +305,16 @@ namespace VpxClient.Certificate
       private Boolean UseTls12()
       {
          // The client directory must contain a tls12 file and the setting must be enabled in the configuration.
-         RegistryKey reg32OnRegistry64Machines = null,
-                     regUninstall = null;
+         RegistryKey viClientKey = null;
 
          String strVIKey = "SOFTWARE\\EvteTo, Inc.\\EvteTo Virtual Infrastructure Client";
 
          Boolean bRet = false;
 
-         reg32OnRegistry64Machines = Registry.LocalMachine;
+         viClientKey = Registry.LocalMachine.OpenSubKey(strVIKey);
+         if (viClientKey == null) return bRet;
 
-         regUninstall = reg32OnRegistry64Machines.OpenSubKey(strVIKey);
-         if (regUninstall == null) return bRet;
-
-         String strProgramDir = (String)regUninstall.GetValue("VIClientRootPath");
+         String strProgramDir = (String)viClientKey.GetValue("VIClientRootPath");
 
          String strClientBinaryDirectory = strProgramDir + "6.0\\";
 

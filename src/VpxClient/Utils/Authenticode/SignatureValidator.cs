@@ -2,7 +2,7 @@
  * Decides whether a downloaded installer file passes a chain of signature checks. The constructor
  * rejects an empty or missing path and decodes the file's embedded signed message once. Verify
  * then runs the Windows trust check, requires a counter-signature carrying a signing time, and
- * finally hands the file and that signing time to CertificateVerifierX, whose Init,
+ * finally hands the file and that signing time to CertificateVerifier, whose Init,
  * VerifyTimestamp and Verify calls must all succeed in that order. The private helpers read only
  * the stored SignedCms, so a file whose message could not be decoded fails at the
  * counter-signature step.
@@ -89,7 +89,7 @@ namespace VpxClient.Utils.Authenticode
 
                 // signingTime is not null here because IsTimeStamped required GetSigningTime to
                 // return a value.
-                CertificateVerifierX verifier = new CertificateVerifierX(_fileName);
+                CertificateVerifier verifier = new CertificateVerifier(_fileName);
                 if (!verifier.Init())
                     return false;
                 if (!verifier.VerifyTimestamp(signingTime.SigningTime))

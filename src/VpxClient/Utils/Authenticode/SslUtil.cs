@@ -52,7 +52,7 @@ namespace VpxClient.Utils.Authenticode
             errors.Add(cs);
          }
 
-         return errors.Count == 0 ? true : false;
+         return errors.Count == 0;
       }
    }
 }

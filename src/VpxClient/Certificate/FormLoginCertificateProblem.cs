@@ -204,11 +204,10 @@ namespace VpxClient.Certificate
 
         static RegistryKey CreateSslIgnoreRegistryKey()
         {
-            RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\EvteTo\Virtual Infrastructure Client\Preferences\UI\SSLIgnore");
-            return key;
+            return Registry.CurrentUser.CreateSubKey(@"Software\EvteTo\Virtual Infrastructure Client\Preferences\UI\SSLIgnore");
         }
 
-        private void groupBox1_Resize(object sender, EventArgs e)
+        private void grpCertWarnings_Resize(object sender, EventArgs e)
         {
             lblDetails.MaximumSize =
                 new System.Drawing.Size(grpCertWarnings.ClientRectangle.Width - grpCertWarnings.Padding.Left -
@@ -318,7 +317,7 @@ namespace VpxClient.Certificate
             this.grpCertWarnings.Controls.Add(this.lblDetails);
             this.grpCertWarnings.Name = "grpCertWarnings";
             this.grpCertWarnings.TabStop = false;
-            this.grpCertWarnings.Resize += new System.EventHandler(this.groupBox1_Resize);
+            this.grpCertWarnings.Resize += new System.EventHandler(this.grpCertWarnings_Resize);
             // 
             // panel1
             // 

@@ -6,7 +6,7 @@ namespace VpxClient.Utils.Authenticode
    using System.Security.Cryptography.X509Certificates;
    using VirtualInfrastructure.Utils;
 
-   internal class CertificateVerifierX
+   internal class CertificateVerifier
 	{
 		private const String _strEvteto = "Evteto, Inc.";
 		private String _signedFile;
@@ -14,7 +14,7 @@ namespace VpxClient.Utils.Authenticode
 
       DateTime _dateOfFix = new DateTime(2013, 6, 1, 0, 0, 0);
 
-		public CertificateVerifierX(String installPath)
+		public CertificateVerifier(String installPath)
 		{
 			_signedFile = installPath;
 		}
@@ -28,7 +28,7 @@ namespace VpxClient.Utils.Authenticode
          Log.Trace(String.Format("CreateFromSignedFile : Printing the cert Properties : Effective Date : {0} -- Expiration Date {1}" +
                                  "Issuer {2} -- ",
                                  cert.GetEffectiveDateString(), cert.GetExpirationDateString(),
-                                 cert.Issuer.ToString()), Log.TraceType.Config);
+                                 cert.Issuer), Log.TraceType.Config);
 
          _certificate = new X509Certificate2(cert);
          return true;
