@@ -89,8 +89,8 @@ namespace VpxClient.Login
         {
             try
             {
-                string vistaUtilsPath = Path.Combine(dllDir, dllName);
-                Assembly a = Assembly.LoadFrom(vistaUtilsPath);
+                string dllPath = Path.Combine(dllDir, dllName);
+                Assembly.LoadFrom(dllPath);
             }
             catch (Exception e)
             {//If VimUiFramework.dll and VIPlugins2.dll are not there thats okay, it probably means that this is a public vic install

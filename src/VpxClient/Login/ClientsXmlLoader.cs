@@ -54,7 +54,7 @@ namespace VpxClient.Login
 			get { return _exception; }
 		}
 
-        public event NotifyHandler<ClientsXmlLoader> DonwloadAsyncCompleted;
+        public event NotifyHandler<ClientsXmlLoader> DownloadAsyncCompleted;
 
         public void DownloadAsync()
         {
@@ -69,9 +69,9 @@ namespace VpxClient.Login
                             Download();
                             ops.PostOperationCompleted(delegate(object param)
                         {
-                            if (DonwloadAsyncCompleted != null)
+                            if (DownloadAsyncCompleted != null)
                             {
-                                DonwloadAsyncCompleted(this);
+                                DownloadAsyncCompleted(this);
                             }
                         }, null);
                         }, op

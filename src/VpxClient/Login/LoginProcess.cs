@@ -259,7 +259,7 @@ namespace VpxClient.Login
 
 				ClientsXmlLoader loader = new ClientsXmlLoader(
 					_connSpec.ServerName, _connSpec.Protocol, _connSpec.Port, _sslHandler);
-				loader.DonwloadAsyncCompleted +=
+				loader.DownloadAsyncCompleted +=
 					new NotifyHandler<ClientsXmlLoader>(OnLoginHostClientXmlDownloaded);
 				// Limits certificate prompts to the login server's URL for this download.
 				_sslHandler.SetExpectedHosts(new string[] { _connSpec.ActiveUrl.ToString() });
@@ -587,22 +587,22 @@ namespace VpxClient.Login
         
         private static bool IsUnsupportedEnvironment(List<ClientsXml> clientsXmls)
         {
-            bool seein31 = false;
-            bool seein40 = false;
+            bool seenVersion5 = false;
+            bool seenVersion4 = false;
             foreach (ClientsXml cxml in clientsXmls)
             {
                 // A mix of descriptors starting with "4" and with "5" is reported as unsupported;
                 // other versions do not count.
                 if (cxml.ExpectedClientVersion.StartsWith("4", StringComparison.Ordinal))
                 {
-                    seein40 = true;
+                    seenVersion4 = true;
                 }
                 else if (cxml.ExpectedClientVersion.StartsWith("5", StringComparison.Ordinal))
                 {
-                    seein31 = true;
+                    seenVersion5 = true;
                 }
             }
-            return seein40 && seein31;
+            return seenVersion4 && seenVersion5;
         }
         
         private static void ShowUnsupportedEnvironmentWarning()
@@ -616,20 +616,19 @@ namespace VpxClient.Login
 		/// </summary>
 		private void RefreshFederationDataInBackground(string[] linkedVc)
         {
-			string[] linkedLinkedVc = linkedVc;
-			if (linkedLinkedVc == null || linkedLinkedVc.Length == 0)
+			if (linkedVc == null || linkedVc.Length == 0)
 			{
 				return;
 			}
 
 			// The worker thread shares the certificate handler, so expected hosts are set before
 			// it is queued.
-			_sslHandler.SetExpectedHosts(linkedLinkedVc);
+			_sslHandler.SetExpectedHosts(linkedVc);
 			ThreadPool.QueueUserWorkItem(delegate(Object obj)
             {
 				try
 				{
-					List<ClientsXml> listClientXml = new MultiDownloader(_sslHandler).Download(linkedLinkedVc);
+					List<ClientsXml> listClientXml = new MultiDownloader(_sslHandler).Download(linkedVc);
 					Federation federation = Federation.Create(listClientXml);
                     if (federation != null)
                     {

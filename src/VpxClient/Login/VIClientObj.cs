@@ -76,7 +76,7 @@ namespace VpxClient.Login
         {
 
             Type vicType = _viClient.GetType();
-            string vicAseemblyPath = vicType.Assembly.Location;
+            string vicAssemblyPath = vicType.Assembly.Location;
 
             Delegate dg = GetDelegateToOnLoginEvent();
 
@@ -84,7 +84,7 @@ namespace VpxClient.Login
             if (mi != null)
             {
                 RegisterForCancellationOrThrowIfCancelled();
-                return (int)LateCall("StartUpSecure", specMap, pass, commandLine, dg, vicAseemblyPath);
+                return (int)LateCall("StartUpSecure", specMap, pass, commandLine, dg, vicAssemblyPath);
             }
 
             mi = vicType.GetMethod("StartUp");
@@ -95,7 +95,7 @@ namespace VpxClient.Login
                 pass.Dispose();
 
                 RegisterForCancellationOrThrowIfCancelled();
-                return (int)LateCall("StartUp", specMap, commandLine, dg, vicAseemblyPath);
+                return (int)LateCall("StartUp", specMap, commandLine, dg, vicAssemblyPath);
             }
 
             throw new InvalidOperationException("Entry point Method Not Found: Could not find StartUp or StartUpSecure methods.");
@@ -104,7 +104,7 @@ namespace VpxClient.Login
         public int StartUpOrGetMultiVcInfo(Dictionary<string, string> specMap, SecureString pass, string[] arguments, List<string> linkedVCUrls)
         {
             Type vicType = _viClient.GetType();
-            string vicAseemblyPath = vicType.Assembly.Location;
+            string vicAssemblyPath = vicType.Assembly.Location;
 
             Delegate dg = GetDelegateToOnLoginEvent();
 
@@ -112,7 +112,7 @@ namespace VpxClient.Login
             if (mi != null)
             {
                 RegisterForCancellationOrThrowIfCancelled();
-                return (int)LateCall("StartUpIfNotMultiVcSecure", specMap, pass, arguments, dg, vicAseemblyPath, linkedVCUrls);
+                return (int)LateCall("StartUpIfNotMultiVcSecure", specMap, pass, arguments, dg, vicAssemblyPath, linkedVCUrls);
             }
 
             mi = vicType.GetMethod("StartUpIfNotMultiVc");
@@ -123,7 +123,7 @@ namespace VpxClient.Login
                 pass.Dispose();
 
                 RegisterForCancellationOrThrowIfCancelled();
-                return (int)LateCall("StartUpIfNotMultiVc", specMap, arguments, dg, vicAseemblyPath, linkedVCUrls);
+                return (int)LateCall("StartUpIfNotMultiVc", specMap, arguments, dg, vicAssemblyPath, linkedVCUrls);
             }
 
             throw new InvalidOperationException("Entry point Method Not Found: Could not find StartUpIfNotMultiVc or StartUpIfNotMultiVcSecure methods.");
@@ -146,9 +146,9 @@ namespace VpxClient.Login
 
         private void RegisterForCancellationOrThrowIfCancelled()
         {
-            bool isCancelled = _cancelToken.RegisterCancellationCallback(CancellationHandler);
+            bool registered = _cancelToken.RegisterCancellationCallback(CancellationHandler);
 
-            if (!isCancelled)
+            if (!registered)
             {
                 _cancelToken.ThrowIfCancelled();
             }
