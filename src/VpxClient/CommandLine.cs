@@ -27,7 +27,7 @@ namespace VpxClient
             return;
          }
 
-         string fwdSlashName = null;
+         string switchName = null;
 
          List<string> values = new List<string>();
          foreach (string s in arguments)
@@ -41,22 +41,22 @@ namespace VpxClient
                // AddItem ignores a null name without clearing the list, so values before the first
                // switch are attached to it, e.g. "a /x b" gives x = [a, b]. With no switch at all,
                // every value is dropped.
-               AddItem(fwdSlashName, values);
-               fwdSlashName = s.Substring(1);
+               AddItem(switchName, values);
+               switchName = s.Substring(1);
 
                if (s.StartsWith("-"))
                {
-                  fwdSlashName = s.Substring(1);
+                  switchName = s.Substring(1);
                }
 
-               fwdSlashName = fwdSlashName.ToLower();
+               switchName = switchName.ToLower();
             }
             else
             {
                values.Add(s);
             }
          }
-         AddItem(fwdSlashName, values);
+         AddItem(switchName, values);
       }
 
       private void AddItem(string name, List<string> values)
@@ -115,8 +115,7 @@ namespace VpxClient
       {
          foreach(string name in names)
          {
-            bool contains = ContainsInternal(name);
-            if(contains)
+            if(ContainsInternal(name))
             {
                return true;
             }

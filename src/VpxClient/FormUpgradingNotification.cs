@@ -141,10 +141,10 @@ namespace VpxClient
             mSave.Enabled = false;
 
             DownloadWorker worker;
-            foreach (ClientsXml listClientXml in _listClientXml)
+            foreach (ClientsXml clientXml in _listClientXml)
             {
                 // Setup worker
-                worker = new DownloadWorker(listClientXml.UpgradeUrl);
+                worker = new DownloadWorker(clientXml.UpgradeUrl);
                 worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(DownloadWorker_RunWorkerCompleted);
                 worker.ProgressChanged += new ProgressChangedEventHandler(DownloadWorker_ProgressChanged);
 
@@ -254,11 +254,8 @@ namespace VpxClient
 
             StreamWriter sw = new StreamWriter(batchFile);
 
-            string installPath;
-
-            foreach (string installPath_loopVariable in installPaths)
+            foreach (string installPath in installPaths)
             {
-                installPath = installPath_loopVariable;
                 // Do the actual install
                 sw.Write("\"{0}\"", installPath);
 
@@ -283,9 +280,8 @@ namespace VpxClient
 
             // Delete the installer if install succeeds or fails
             sw.WriteLine(":END");
-            foreach (string installPath_loopVariable in installPaths)
+            foreach (string installPath in installPaths)
             {
-                installPath = installPath_loopVariable;
                 sw.WriteLine("DEL \"{0}\"", installPath);
             }
 
@@ -333,17 +329,17 @@ namespace VpxClient
                 // client from the update URL
                 string downloadFilename, downloadExtension, downloadPath;
                 DownloadWorker worker;
-                foreach (ClientsXml listClientXml in _listClientXml)
+                foreach (ClientsXml clientXml in _listClientXml)
                 {
                     // Add a dash and version before the extension
-                    downloadFilename = Path.GetFileNameWithoutExtension(listClientXml.UpgradeUrl);
-                    downloadExtension = Path.GetExtension(listClientXml.UpgradeUrl);
+                    downloadFilename = Path.GetFileNameWithoutExtension(clientXml.UpgradeUrl);
+                    downloadExtension = Path.GetExtension(clientXml.UpgradeUrl);
 
-                    downloadFilename = downloadFilename + "-" + listClientXml.ApiVersion + downloadExtension;
+                    downloadFilename = downloadFilename + "-" + clientXml.ApiVersion + downloadExtension;
                     downloadPath = Path.Combine(browser.SelectedPath, downloadFilename);
 
                     // Setup worker
-                    worker = new DownloadWorker(listClientXml.UpgradeUrl, downloadPath);
+                    worker = new DownloadWorker(clientXml.UpgradeUrl, downloadPath);
                     worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(SaveWorker_RunWorkerCompleted);
                     worker.ProgressChanged += new ProgressChangedEventHandler(DownloadWorker_ProgressChanged);
 

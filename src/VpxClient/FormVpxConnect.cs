@@ -239,12 +239,10 @@ namespace VpxClient {
             // prevent for user setting to something other than selected entry.
             comboLocale.SelectedIndexChanged -= new EventHandler(ComboLocale_SelectedIndexChanged);
 
-            string[] locales = value;
-
             // remind if we set datasource to null, combobox doesn't clear to avoid
             // getting notified of any availability/selection changes.
-            comboLocale.DataSource = locales;
-            comboLocale.Enabled = locales.Length > 1;
+            comboLocale.DataSource = value;
+            comboLocale.Enabled = value.Length > 1;
 
             // if we were given locales to set to, try to restore last one used.
             if (value.Length > 0) {

@@ -81,8 +81,8 @@ namespace VpxClient
          // synchronization context on this thread.
          MainUiPostUtils.CaptureSyncContext();
 
-         LoginProcess form = new LoginProcess(formVpxConnect, cmdLine, preCreatedLogFile);
-         form.CreateThreadCallback = CreateThreadCallback;
+         LoginProcess loginProcess = new LoginProcess(formVpxConnect, cmdLine, preCreatedLogFile);
+         loginProcess.CreateThreadCallback = CreateThreadCallback;
 
          try {
             // Blocks until the connect form closes; an exception escaping the loop is shown and

@@ -120,9 +120,9 @@ namespace VpxClient
 
          public static void RemoveUIProp(String name)
          {
-            using ( RegistryKey k = GetUIKey() ) {
-               if ( k != null ) {
-                  k.DeleteValue(name, false);
+            using ( RegistryKey uiKey = GetUIKey() ) {
+               if ( uiKey != null ) {
+                  uiKey.DeleteValue(name, false);
                }
             }
          }

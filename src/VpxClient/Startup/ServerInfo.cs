@@ -20,26 +20,26 @@ namespace VpxClient.Startup
 
          //any throwing expression (all the access to Value) would be
          //a bug b/c the regex makes it safe
-         Match host = _hostRegex.Match(serverName);
+         Match match = _hostRegex.Match(serverName);
          // With no match (for example an empty string), all three fields stay null.
-         if (host.Success)
+         if (match.Success)
          {
-            Host = host.Groups["host"].Value;
+            Host = match.Groups["host"].Value;
 
-            Group p = host.Groups["proto"];
-            if (p.Success)
+            Group proto = match.Groups["proto"];
+            if (proto.Success)
             {
-               Protocol = p.Value;
+               Protocol = proto.Value;
             }
-            Group o = host.Groups["port"];
-            if (o.Success)
+            Group port = match.Groups["port"];
+            if (port.Success)
             {
-               int temp;
+               int portNumber;
                // A port number too large for an int fails TryParse and leaves Port null instead of
                // throwing.
-               if (int.TryParse(o.Value, out temp))
+               if (int.TryParse(port.Value, out portNumber))
                {
-                  Port = temp;
+                  Port = portNumber;
                }
             }
          }

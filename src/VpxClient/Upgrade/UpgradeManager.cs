@@ -39,7 +39,7 @@ namespace VpxClient.Upgrade
         }
 
         /// <summary>
-        /// List<ClientXmlObjects>, <expectedVersion, patchversion, url list>.
+        /// List<ClientXmlObjects>, <versionKey, patchversion, url list>.
         /// 
         /// This functions collects the list of client versions that are to be upgraded. 
         /// 
@@ -51,8 +51,8 @@ namespace VpxClient.Upgrade
         /// <returns></returns>
         public static List<ClientsXml> CheckForUpgrades(IEnumerable<ClientsXml> listClientXml)
         {
-            Dictionary<string, ClientsXml> vers = new Dictionary<string, ClientsXml>();
-            string expectedVersion;
+            Dictionary<string, ClientsXml> clientsByVersion = new Dictionary<string, ClientsXml>();
+            string versionKey;
             foreach (ClientsXml clientXml in listClientXml)
             {
                 // A non-empty assembly path means a client for this version was found, so the
@@ -63,14 +63,14 @@ namespace VpxClient.Upgrade
                 }
                 // The key joins the two strings directly, so version 6.0 with patch 1 gives 6.01;
                 // the first entry seen for a key is the one kept.
-                expectedVersion = clientXml.ExpectedClientVersion + clientXml.ClientPatchVersion;
-                if (!vers.ContainsKey(expectedVersion))
+                versionKey = clientXml.ExpectedClientVersion + clientXml.ClientPatchVersion;
+                if (!clientsByVersion.ContainsKey(versionKey))
                 {
-                    vers.Add(expectedVersion, clientXml);
+                    clientsByVersion.Add(versionKey, clientXml);
                 }
             }
 
-            return new List<ClientsXml>(vers.Values);
+            return new List<ClientsXml>(clientsByVersion.Values);
         }
     }
 }

@@ -28,9 +28,9 @@ namespace VpxClient.Utils
 
          _url = new Uri(url);
 
-         string dest = Path.GetFileName(url);
+         string fileName = Path.GetFileName(url);
          string tempPath = Path.GetTempPath();
-         _dest = Path.Combine(tempPath, dest);
+         _dest = Path.Combine(tempPath, fileName);
 
          WorkerReportsProgress = true;
          WorkerSupportsCancellation = true;
@@ -44,8 +44,8 @@ namespace VpxClient.Utils
       public DownloadWorker(string url, string destination)
             : this(url)
       {
-         string dest = System.Environment.GetEnvironmentVariable("TEMP");
-         _dest = Path.Combine(dest, destination);
+         string tempDir = System.Environment.GetEnvironmentVariable("TEMP");
+         _dest = Path.Combine(tempDir, destination);
       }
 
       /// <summary>
