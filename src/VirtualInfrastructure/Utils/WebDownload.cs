@@ -57,7 +57,7 @@ namespace VirtualInfrastructure.Utils
       /// <summary>
       /// Time allowed to connect and get the response headers (HttpWebRequest.Timeout).
       /// </summary>
-      public int ConnetionTimeoutSecs
+      public int ConnectionTimeoutSecs
       {
          set { Request.Timeout = SecondsToMilliseconds(value); }
       }

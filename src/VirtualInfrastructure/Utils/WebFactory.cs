@@ -25,12 +25,12 @@ namespace VirtualInfrastructure.Utils
         /// </summary>
         /// <param name="response"></param>
         /// <returns></returns>
-        public static long GetContentLenght(WebResponse response)
+        public static long GetContentLength(WebResponse response)
         {
             //Mono Workaround:
             //
-            //Mono has a bug in WebResponse.ContentLenght that always return -1
-            //even if Content-Lenght is set in the headers
+            //Mono has a bug in WebResponse.ContentLength that always return -1
+            //even if Content-Length is set in the headers
             //
             //Assume that the correct value is set in the headers if using Mono
 
@@ -66,7 +66,7 @@ namespace VirtualInfrastructure.Utils
             // A null value leaves WebDownload's own default in place.
             if (connectTimeoutSecs != null)
             {
-                dl.ConnetionTimeoutSecs = connectTimeoutSecs.Value;
+                dl.ConnectionTimeoutSecs = connectTimeoutSecs.Value;
             }
 
             if (readTimeoutSecs != null)
@@ -78,7 +78,7 @@ namespace VirtualInfrastructure.Utils
         /// <summary>
         /// size of the buffer used to download a file piece by piece
         /// </summary>
-        const int DOWNLOAD_FUFFER_SIZE = 4096;
+        const int DOWNLOAD_BUFFER_SIZE = 4096;
 
         /// <summary>
         /// Downloads a file from the specified url and saves it to the specified path
@@ -93,7 +93,7 @@ namespace VirtualInfrastructure.Utils
             }
 
             // Allocated once and reused for every chunk.
-            byte[] read = new byte[DOWNLOAD_FUFFER_SIZE];
+            byte[] buffer = new byte[DOWNLOAD_BUFFER_SIZE];
 
             // FileMode.Create truncates an existing file, and FileShare.None blocks other opens
             // while writing. The file exists before the request is made, so a failed or empty
@@ -121,9 +121,9 @@ namespace VirtualInfrastructure.Utils
                     int count = 0;
                     // Only count bytes are written, because the last chunk is usually short. For
                     // example, 10000 bytes arrive as 4096, 4096 and then 1808.
-                    while ((count = responseStream.Read(read, 0, DOWNLOAD_FUFFER_SIZE)) > 0)
+                    while ((count = responseStream.Read(buffer, 0, DOWNLOAD_BUFFER_SIZE)) > 0)
                     {
-                        targetfile.Write(read, 0, count);
+                        targetfile.Write(buffer, 0, count);
                     }
                 }
                 catch (WebException exc)
@@ -194,7 +194,7 @@ namespace VirtualInfrastructure.Utils
                 // in DownloadFile.
                 if (timeoutSecs != null)
                 {
-                    dl.ConnetionTimeoutSecs = timeoutSecs.Value;
+                    dl.ConnectionTimeoutSecs = timeoutSecs.Value;
                 }
 
                 // There is no try block, so a WebException reaches the caller without
@@ -209,7 +209,7 @@ namespace VirtualInfrastructure.Utils
                 {
                     // Copies in 4096-byte chunks, and ToArray returns an array of exactly the
                     // bytes read.
-                    responseStream.CopyTo(bytes, DOWNLOAD_FUFFER_SIZE);
+                    responseStream.CopyTo(bytes, DOWNLOAD_BUFFER_SIZE);
                     return bytes.ToArray();
                 }
             }
@@ -240,16 +240,16 @@ namespace VirtualInfrastructure.Utils
 
                     if (timeoutSecs != null)
                     {
-                        dl.ConnetionTimeoutSecs = timeoutSecs.Value;
+                        dl.ConnectionTimeoutSecs = timeoutSecs.Value;
                     }
 
                     Stream responseStream = dl.ResponseStream;
                     if (responseStream != null)
                     {
                         // Disposing the reader also closes responseStream.
-                        using (StreamReader stream = new StreamReader(responseStream))
+                        using (StreamReader reader = new StreamReader(responseStream))
                         {
-                            result = stream.ReadToEnd();
+                            result = reader.ReadToEnd();
                         }
                     }
                 }

@@ -100,7 +100,7 @@ namespace VpxClient.Utils
          {
             download.Request.UserAgent = "EvteTo VI Client/4.0.0";
             WebResponse response = download.Response;
-            long totalBytes = WebAnswer.GetContentLenght(response);
+            long totalBytes = WebAnswer.GetContentLength(response);
 
             Stream stream = download.ResponseStream;
 
