@@ -30,9 +30,9 @@ namespace VirtualInfrastructure.Utils {
          // The cache key is the plain concatenation of version and patch, so different pairs can
          // produce the same key. Only successful lookups are cached, so a miss is searched again
          // on every call.
-         string vcvpv = clientXml.ExpectedClientVersion + clientXml.ExpectedClientPatchVersion;
-         if (_clientDllPathMap.ContainsKey(vcvpv))
-            return _clientDllPathMap[vcvpv];
+         string cacheKey = clientXml.ExpectedClientVersion + clientXml.ExpectedClientPatchVersion;
+         if (_clientDllPathMap.ContainsKey(cacheKey))
+            return _clientDllPathMap[cacheKey];
 
          string clientToLookFor = CLIENT_NAME;
          string current = Application.StartupPath;
@@ -68,7 +68,7 @@ namespace VirtualInfrastructure.Utils {
          }
 
          if (!string.IsNullOrEmpty(dllPath))
-            _clientDllPathMap[vcvpv] = dllPath;
+            _clientDllPathMap[cacheKey] = dllPath;
          
          return dllPath;
       }

@@ -193,50 +193,50 @@ namespace VirtualInfrastructure.Utils
 
             // Each bad child is logged and skipped, so one faulty value does not stop the rest
             // being read.
-            foreach (XmlNode node2 in node.ChildNodes)
+            foreach (XmlNode child in node.ChildNodes)
             {
                // skip empty nodes
-               if (node2.InnerText == null)
+               if (child.InnerText == null)
                   continue;
 
                try
                {
-                  if (node2.Name == "authdPort")
+                  if (child.Name == "authdPort")
                   {
-                     int temp;
+                     int port;
                      // A value that does not parse as an int sets the port to 0, not null.
-                     int.TryParse(node2.InnerText, out temp);
-                     mVmdbServerPort = temp;
+                     int.TryParse(child.InnerText, out port);
+                     mVmdbServerPort = port;
                   }
-                  else if (node2.Name == "version")
+                  else if (child.Name == "version")
                   {
-                     mVersion = node2.InnerText.Trim();
+                     mVersion = child.InnerText.Trim();
                      if (mVersion.Contains("."))
                      {
                         Diagnostics.Unknown.Assert(false, "Version tag should be an int to be compatible with VIC 2.0.0");
                      }
                   }
-                  else if (node2.Name == "exactVersion")
+                  else if (child.Name == "exactVersion")
                   {
-                     exactVersion = node2.InnerText.Trim();
+                     exactVersion = child.InnerText.Trim();
                   }
-                  else if (node2.Name == "patchVersion")
+                  else if (child.Name == "patchVersion")
                   {
-                     mPatchVersion = ToVersion(node2.InnerText);
+                     mPatchVersion = ToVersion(child.InnerText);
                   }
-                  else if (node2.Name == "apiVersion")
+                  else if (child.Name == "apiVersion")
                   {
-                     mApiVersion = node2.InnerText;
+                     mApiVersion = child.InnerText;
                   }
-                  else if (node2.Name == "downloadUrl")
+                  else if (child.Name == "downloadUrl")
                   {
                      // A '*' in the download link is replaced with this server's host name.
-                     mUpgradeUrl = node2.InnerText.Replace("*", mHostName);
+                     mUpgradeUrl = child.InnerText.Replace("*", mHostName);
                   }
                }
                catch (Exception ex)
                {
-                  string error = string.Format("Error parsing clients.XML argument '{0}' with value '{1}', ignoring.", node2.Name, node2.InnerText);
+                  string error = string.Format("Error parsing clients.XML argument '{0}' with value '{1}', ignoring.", child.Name, child.InnerText);
                   Log.Trace(error, ex);
                }
             }
@@ -342,7 +342,7 @@ namespace VirtualInfrastructure.Utils
       /// Returns 0 or 1 only when both servers have stored details. Any missing details give -1 in
       /// both argument orders.
       /// </summary>
-      public static int CompareServicesStrangely(string service1, string service2)
+      public static int CompareServices(string service1, string service2)
       {
          ClientsXml c1 = ClientsXml.FetchIfClientsXmlExists(service1);
          ClientsXml c2 = ClientsXml.FetchIfClientsXmlExists(service2);

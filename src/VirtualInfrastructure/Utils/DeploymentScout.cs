@@ -77,13 +77,13 @@ namespace VirtualInfrastructure.Utils
          if (clientInfo == null) return string.Empty;
 
          EnsureInited();
-         Version ev = ToVersionSafe(clientInfo.ExpectedClientVersion);
-         Version ep = ToVersionSafe(clientInfo.ClientPatchVersion);
+         Version expectedVersion = ToVersionSafe(clientInfo.ExpectedClientVersion);
+         Version expectedPatch = ToVersionSafe(clientInfo.ClientPatchVersion);
          foreach (UnitMetadata unit in _units)
          {
             if (unit.ClientVersion != null && unit.PatchVersion != null &&
                 string.Equals(Path.GetFileName(unit.RelativePath), CLIENT_NAME, StringComparison.OrdinalIgnoreCase) &&
-                unit.ClientVersion == ev && (ep == null || unit.PatchVersion >= ep))
+                unit.ClientVersion == expectedVersion && (expectedPatch == null || unit.PatchVersion >= expectedPatch))
             {
                return Path.Combine(BaseDeploymentDir, unit.RelativePath);
             }
@@ -122,10 +122,10 @@ namespace VirtualInfrastructure.Utils
 
       public static string GetVIAssemblyPath(ClientsXml clientInfo)
       {
-         var exe = GetClientAssemblyPath(clientInfo);
-         if (exe.Length == 0) return null;
-         var dll = Path.Combine(Path.GetDirectoryName(exe), VI_NAME);
-         return File.Exists(dll) ? dll : null;
+         var clientDllPath = GetClientAssemblyPath(clientInfo);
+         if (clientDllPath.Length == 0) return null;
+         var viDllPath = Path.Combine(Path.GetDirectoryName(clientDllPath), VI_NAME);
+         return File.Exists(viDllPath) ? viDllPath : null;
       }
 
       /// <summary>
@@ -138,36 +138,36 @@ namespace VirtualInfrastructure.Utils
          if (clientInfo == null) return null;
          EnsureInited();
 
-         Version ev = ToVersionSafe(clientInfo.ExpectedClientVersion);
-         List<UnitMetadata> candiates = new List<UnitMetadata>();
+         Version expectedVersion = ToVersionSafe(clientInfo.ExpectedClientVersion);
+         List<UnitMetadata> candidates = new List<UnitMetadata>();
          foreach (UnitMetadata unit in _units)
          {
             // get only shared units
-            if (unit.VimVersion != null && ev != null && unit.VimVersion.Major == ev.Major && 
+            if (unit.VimVersion != null && expectedVersion != null && unit.VimVersion.Major == expectedVersion.Major && 
                string.Equals(Path.GetFileName(unit.RelativePath), SHARED_NAME, StringComparison.OrdinalIgnoreCase))
             {
-               candiates.Add(unit);
+               candidates.Add(unit);
             }
          }
 
-         if (candiates.Count > 0)
+         if (candidates.Count > 0)
          {
             // Sorts descending by VIM version. For equal versions, a path outside Plugins sorts
             // first because false compares below true.
-            candiates.Sort(delegate(UnitMetadata x, UnitMetadata y)
+            candidates.Sort(delegate(UnitMetadata x, UnitMetadata y)
             {
                if (x.VimVersion == y.VimVersion)
                {
-                  bool yp = x.RelativePath.StartsWith(PLUGINS_DIR, StringComparison.OrdinalIgnoreCase);
-                  bool yy = y.RelativePath.StartsWith(PLUGINS_DIR, StringComparison.OrdinalIgnoreCase);
+                  bool xInPlugins = x.RelativePath.StartsWith(PLUGINS_DIR, StringComparison.OrdinalIgnoreCase);
+                  bool yInPlugins = y.RelativePath.StartsWith(PLUGINS_DIR, StringComparison.OrdinalIgnoreCase);
 
-                  return yp.CompareTo(yy);
+                  return xInPlugins.CompareTo(yInPlugins);
                }
 
                return -x.VimVersion.CompareTo(y.VimVersion);
             });
 
-            return Path.GetDirectoryName(Path.Combine(BaseDeploymentDir, candiates[0].RelativePath));
+            return Path.GetDirectoryName(Path.Combine(BaseDeploymentDir, candidates[0].RelativePath));
          }
 
          return null;
@@ -268,17 +268,17 @@ namespace VirtualInfrastructure.Utils
          foreach (string sharedAssembly in sharedModules)
          {
             string folder = Path.GetDirectoryName(sharedAssembly);
-            bool isValid = false;
+            bool unitMissing = false;
             foreach (string unit in SHARED_UNITS)
             {
                if (!File.Exists(Path.Combine(folder, unit)))
                {
-                  isValid = true;
+                  unitMissing = true;
                   break;
                }
             }
 
-            if (!isValid)
+            if (!unitMissing)
             {
                allFolders.Add(folder);
             }
@@ -668,8 +668,6 @@ namespace VirtualInfrastructure.Utils
 
             public UnitMetadata GetUnitMetadata(FileInfo fi)
             {
-               string filePath = fi.FullName;
-
                Assembly assembly = Assembly.LoadFile(fi.FullName);
                Version ver = null, patchVer = null, vimVer = null;
                IList<CustomAttributeData> attrs = CustomAttributeData.GetCustomAttributes(assembly);

@@ -118,8 +118,8 @@ namespace VpxClient.Tests.Parts
          {
             older.Save();
             newer.Save();
-            Assert.Equal(new[] { 1, -1 }, new[] { ClientsXml.CompareServicesStrangely(newer.URL, older.URL),
-               ClientsXml.CompareServicesStrangely(older.URL, newer.URL) });
+            Assert.Equal(new[] { 1, -1 }, new[] { ClientsXml.CompareServices(newer.URL, older.URL),
+               ClientsXml.CompareServices(older.URL, newer.URL) });
          }
          finally
          {
